@@ -72,6 +72,16 @@ namespace Custom
             tbZipcode.Focus();
         }
 
+        public Settings(LiteTrack.LITETRACKCFG cfg)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public LiteTrack.LITETRACKCFG GetCfg()
+        {
+            throw new System.NotImplementedException();
+        }
+
         public void SaveCfg()
         {
             gpsAuto = cbGps.Checked;
