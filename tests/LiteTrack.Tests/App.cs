@@ -41,6 +41,9 @@ namespace LiteTrack.Tests
             boxes.Start();
             Form = new FormGR();
             Form.Show();
+            // Xvfb has no window manager to maximize the window: give it the whole screen.
+            Form.WindowState = FormWindowState.Normal;
+            Form.Bounds = Screen.PrimaryScreen.Bounds;
             Reader = Field<GPSReader>(Form, "gpsr");
             Pump(300);
         }

@@ -13,6 +13,7 @@ namespace LiteTrack.Tests
                 Assert.Equal("GPS off", app.Status);
                 Assert.True(app.Map.Visible);
                 Assert.Equal("default", app.Map.GetMapName());
+                Assert.Equal(640, app.Map.Height);
             }
         }
 
