@@ -12,6 +12,6 @@ trap 'kill $services' EXIT
 export MONO_IOMAP=all
 export SERVICES_URL=http://127.0.0.1:$port/
 export GPS_NMEA_FILE=${GPS_NMEA_FILE:-$PWD/stubs/sample.nmea}
-export RADIO_CELL=${RADIO_CELL:-$(head -n 1 stubs/radio-cell.txt)}
+export RADIO_CELL=${RADIO_CELL:-12345,678,222,1}
 cd out/app
 mono LiteTrack.exe

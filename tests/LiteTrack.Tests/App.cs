@@ -147,7 +147,7 @@ namespace LiteTrack.Tests
 
         private void AnswerBoxes(object sender, EventArgs e)
         {
-            foreach (Form f in Application.OpenForms)
+            foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
             {
                 if (f.GetType().Name != "MessageBoxForm" || !f.Visible) continue;
                 Messages.Add(f.Text + ": " + Field<string>(f, "msgbox_text"));
