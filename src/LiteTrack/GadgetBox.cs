@@ -21,6 +21,7 @@ public class GadgetBox : PictureBox
   /// This is a class, so it goes to the native call by reference and is filled in place. Field
   /// order and widths must match the native layout.
   /// </summary>
+  [StructLayout(LayoutKind.Sequential)]
   public class SYSTEM_POWER_STATUS_EX2
   {
     public byte ACLineStatus;

@@ -1,0 +1,241 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+using CustomGPS;
+using Xunit;
+
+namespace LiteTrack.Tests
+{
+    /// <summary>
+    /// Jobs 2, 3, 4, 9, 21, 22 and 24 with the GPS stand-in replaying stubs/sample.nmea, and the
+    /// rules of GPSReader they rest on.
+    /// </summary>
+    public class PhoneJobsTests
+    {
+        private static string Sample([CallerFilePath] string here = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "sample.nmea"));
+        }
+
+        /// <summary>Starts the program with the given NMEA file and, when asked, turns the GPS on until it receives.</summary>
+        private static App Receiving(string nmea, params string[] cfg)
+        {
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", nmea);
+            App app = new App(cfg);
+            if (cfg.Length == 0) app.Menu(0, 0);
+            Assert.True(app.WaitFor(() => app.Status == "Receiving", 15000));
+            return app;
+        }
+
+        private static GPSDATA MapData(App app) { return App.Field<GPSDATA>(app.Map, "GpsData"); }
+
+        [Fact]
+        public void GpsOnSearchesThenReceivesAndTheMarkFollowsTheFixesUntilStopped()
+        {
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
+            using (App app = new App())
+            {
+                app.Menu(0, 0);
+                Assert.True(app.WaitFor(() => app.Status == "Searching", 4000));
+                Assert.True(app.WaitFor(() => app.Status == "Receiving", 12000));
+                double lat = MapData(app).Lat;
+                Assert.InRange(lat, 41.88, 41.90);
+                Assert.True(app.WaitFor(() => MapData(app).Lat != lat, 3000));
+                app.Menu(0, 1);
+                Assert.Equal("GPS off", app.Status);
+                Assert.False(app.Map.ValidUpdate);
+            }
+        }
+
+        [Fact]
+        public void GpsOnWithoutAReadableFileShowsNoDevice()
+        {
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", "/nonexistent/none.nmea");
+            using (App app = new App())
+            {
+                app.Menu(0, 0);
+                Assert.True(app.WaitFor(() => app.Status == "No device", 4000));
+            }
+        }
+
+        [Fact]
+        public void SatelliteChartShowsTheSatellitesAndATapShowsOne()
+        {
+            using (App app = Receiving(Sample()))
+            {
+                app.Menu(0, 2);
+                SatsMap chart = App.Field<SatsMap>(app.Reader, "SatMap");
+                Assert.True(chart.Visible);
+                Assert.True(app.WaitFor(() => App.Field<Satellite[]>(chart, "Sats").Length == 9, 3000));
+                app.Pump(200);
+                Rectangle[] locs = App.Field<Rectangle[]>(chart, "Locs");
+                Satellite s = App.Field<Satellite[]>(chart, "Sats")[0];
+                app.Tap(chart, locs[0].X + 13, locs[0].Y + 13);
+                Assert.Equal("SatID: " + s.Id + "\nAzimuth: " + s.Azimuth + "\nElevation: " + s.Elevation + "\nSignal: " + s.SignalStrength,
+                    App.Field<Custom.CustomLabel>(chart, "l2").Text.Substring(0, App.Field<Custom.CustomLabel>(chart, "l2").Text.IndexOf(" (")));
+            }
+        }
+
+        [Fact]
+        public void GpsDataPageShowsTheSamplesValues()
+        {
+            using (App app = Receiving(Sample()))
+            {
+                app.Menu(0, 3);
+                Assert.True(app.Map.InfoFlag);
+                GPSDATA d = MapData(app);
+                Assert.Equal(9, d.Sats);
+                Assert.InRange(d.DOP, 1.7f, 2.1f);
+                Assert.InRange(d.Spd, 15f, 20f);
+                Assert.InRange(d.Alt, 75f, 80f);
+                Assert.Contains("09:30:", d.Time);
+            }
+        }
+
+        [Fact]
+        public void NewPoiWithAPictureIsSaved()
+        {
+            using (App app = Receiving(Sample()))
+            {
+                app.Tap(app.Map, app.Map.Width - 40, app.Map.Height - 40);
+                Custom.POIPic dlg = app.Reader.PoiPic;
+                Assert.True(app.Reader.Controls.Contains(dlg));
+                app.Tap(dlg, 380, 130);
+                Assert.Contains(App.Messages, m => m.Contains("Picture acquired!"));
+                string shot = dlg.poi.Pict;
+                Assert.True(File.Exists(shot));
+                App.Field<TextBox>(dlg, "desc").Text = "Colosseum";
+                app.Tap(dlg, 380, 230);
+                Assert.False(app.Reader.Controls.Contains(dlg));
+                string last = File.ReadAllLines(App.Docs + @"\POI-default.lpf").Last();
+                Assert.Contains(@"\Pictures\POI-default", last);
+                Assert.EndsWith("\"Colosseum\"", last);
+                Assert.False(File.Exists(shot));
+            }
+        }
+
+        [Fact]
+        public void GadgetFollowsTheHeadingChangesPageOnSwipeShowsTheDeviceAndClosesOnTap()
+        {
+            using (App app = Receiving(Sample()))
+            {
+                GadgetBox gadget = app.Reader.Gadget;
+                app.Tap(app.Map, app.Map.Width - 35, 80);
+                Assert.True(gadget.Visible);
+                Assert.True(app.WaitFor(() => App.Field<double>(gadget, "NeedleHead") == MapData(app).Head && MapData(app).Head != -999, 3000));
+                app.Drag(gadget, new Point(40, 120), new Point(200, 120));
+                Assert.Equal(1, gadget.iIndex);
+                app.Drag(gadget, new Point(200, 120), new Point(40, 120));
+                app.Drag(gadget, new Point(200, 120), new Point(40, 120));
+                Assert.Equal(3, gadget.iIndex);
+                Assert.True(app.WaitFor(() => App.Field<ulong>(gadget, "OldResult") != 0, 5000));
+                GadgetBox.SYSTEM_POWER_STATUS_EX2 pow = App.Field<GadgetBox.SYSTEM_POWER_STATUS_EX2>(gadget, "SystemPowerStatusEx2");
+                Assert.Equal(100, pow.BatteryLifePercent);
+                Assert.InRange(pow.BatteryVoltage, 1000u, 9999u);
+                Assert.InRange(pow.BatteryTemperature, 100u, 999u);
+                app.Tap(gadget, 120, 120);
+                Assert.False(gadget.Visible);
+            }
+        }
+
+        [Fact]
+        public void PositionGoesBySmsToTheSetNumber()
+        {
+            string outbox = Path.Combine(App.Dir, "SmsOutbox.txt");
+            File.Delete(outbox);
+            using (App app = Receiving(Sample(), "default", "", "5551234", "0", "True", "False", "False"))
+            {
+                App.Answer = "OK";
+                app.Tap(app.Map, app.Map.Width - 35, 147);
+                Assert.Contains("To: 5551234\nMy GPS location is\nLongitude: " + MapData(app).Lon, File.ReadAllText(outbox));
+            }
+        }
+
+        [Fact]
+        public void SmsIsRefusedWithoutANumberOrAFix()
+        {
+            string outbox = Path.Combine(App.Dir, "SmsOutbox.txt");
+            File.Delete(outbox);
+            using (App app = Receiving(Sample()))
+            {
+                app.Tap(app.Map, app.Map.Width - 35, 147);
+                Assert.Contains(App.Messages, m => m.Contains("Recipient number has not been set"));
+            }
+            using (App app = new App("default", "", "5551234", "0", "False", "False", "False"))
+            {
+                app.Tap(app.Map, app.Map.Width - 35, 147);
+                Assert.Contains(App.Messages, m => m.Contains("No GPS location info to send"));
+            }
+            Assert.False(File.Exists(outbox));
+        }
+
+        [Fact]
+        public void KeyButtonAndPhoneKey3ToggleTheKeyboardAndPhoneKey2ReturnsToTheMap()
+        {
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
+            using (App app = new App())
+            {
+                app.Tap(app.Map, app.Map.Width - 40, app.Map.Height - 40);
+                app.Bar(360);
+                Assert.True(app.Reader.sip.Enabled);
+                app.Key((Keys)195);
+                Assert.False(app.Reader.sip.Enabled);
+                app.Tap(app.Reader.PoiPic, 380, 310);
+                app.Menu(0, 2);
+                Assert.False(app.Map.Visible);
+                app.Key((Keys)194);
+                Assert.True(app.Map.Visible);
+            }
+        }
+
+        // GPSReader's rules for a report: the first time only seeds, a repeated time is dropped, a
+        // PDOP at MAXDOP (5) keeps the position out, no satellite list means searching, knots turn
+        // into km/h, and reports after Stop are ignored.
+        private static GpsPosition Fix(int second, float pdop, Satellite[] sats)
+        {
+            return new GpsPosition {
+                Time = new DateTime(2024, 5, 18, 9, 30, second, DateTimeKind.Utc), TimeValid = true,
+                PositionDilutionOfPrecision = pdop, PositionDilutionOfPrecisionValid = true,
+                Latitude = 41.89, LatitudeValid = true, Longitude = 12.49, LongitudeValid = true,
+                Speed = 10f, SpeedValid = true, Satellites = sats };
+        }
+
+        private static void Report(App app, GpsPosition pos)
+        {
+            App.Call(app.Reader, "gps_LocationChanged", null, new LocationChangedEventArgs(pos));
+        }
+
+        [Fact]
+        public void ReportRulesTimeMaxDopSatellitesAndKnots()
+        {
+            string empty = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", empty);
+            Satellite[] sats = { new Satellite { Id = 5, Azimuth = 48, Elevation = 62, SignalStrength = 40 } };
+            using (App app = new App())
+            {
+                app.Menu(0, 0);
+                app.Pump(1500);
+                Report(app, Fix(0, 2f, sats));
+                Assert.Equal("Searching", app.Status);
+                Report(app, Fix(0, 2f, sats));
+                Assert.Equal("Searching", app.Status);
+                Report(app, Fix(1, 5f, sats));
+                Assert.Equal("Searching", app.Status);
+                Assert.Equal(5f, App.Field<GPSDATA>(app.Reader, "Data").DOP);
+                Report(app, Fix(2, 4.9f, null));
+                Assert.Equal("Searching", app.Status);
+                Report(app, Fix(3, 4.9f, sats));
+                Assert.Equal("Receiving", app.Status);
+                Assert.Equal(18.52f, App.Field<GPSDATA>(app.Reader, "Data").Spd, 3);
+                Assert.Equal(41.89, App.Field<GPSDATA>(app.Reader, "Data").Lat);
+                app.Menu(0, 1);
+                Report(app, Fix(4, 2f, sats));
+                Assert.Equal("GPS off", app.Status);
+            }
+            File.Delete(empty);
+        }
+    }
+}
