@@ -81,9 +81,9 @@ namespace Custom
             if (!fileFullPath.Contains("\\")) iniFolder = "\\";
             else
             {
-                int x = fileFullPath.LastIndexOf("\\");
-                // For "\a.ltf" the split gives folder "\" and file "a.ltf". For "\My
-                // Documents\a.ltf" it gives "\My Documents" and "a.ltf".
+                int x = fileFullPath.LastIndexOfAny(new char[] {'\\', '/'});
+                // The split is at the last '\' or '/'. For "\a.ltf" it gives folder "\" and file
+                // "a.ltf". For "\My Documents\a.ltf" it gives "\My Documents" and "a.ltf".
                 if (x == 0) iniFolder = "\\";
                 else iniFolder = fileFullPath.Substring(0, x);
                 iniFile = fileFullPath.Substring(x + 1);
@@ -167,10 +167,10 @@ namespace Custom
 
         void bar_Uplevel(object sender, EventArgs e)
         {
-            // Cut the last path segment: "\My Documents\Maps" becomes "\My Documents". From "\My
-            // Documents" or from the root "\", the cut leaves "", which the next line turns back
-            // into the root.
-            box.cFolder = box.cFolder.Substring(0, box.cFolder.LastIndexOf('\\'));
+            // Cut the last path segment at '\' or '/': "\My Documents\Maps" becomes "\My
+            // Documents". From "\My Documents" or from the root "\", the cut leaves "", which the
+            // next line turns back into the root.
+            box.cFolder = box.cFolder.Substring(0, box.cFolder.LastIndexOfAny(new char[] {'\\', '/'}));
             if (box.cFolder == "" || box.cFolder == null) box.cFolder = "\\";
             box_NewFolder(this, EventArgs.Empty);
             box.ShowDialog();
@@ -263,7 +263,7 @@ namespace Custom
             // In the save dialog, tapping a file copies its name into the text box rather than
             // finishing. Saving happens only through the bar's "save" cell.
             if (dialogType == 1)
-                tbf.tbf.Text = SelectedFile.Substring(SelectedFile.LastIndexOf("\\") + 1);
+                tbf.tbf.Text = SelectedFile.Substring(SelectedFile.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
             else this.GotSelection.Invoke(this, EventArgs.Empty);
         }
 
@@ -316,7 +316,7 @@ namespace Custom
 
                 tfolder = Directory.GetDirectories(cFolder);
                 for (i = 0; i < tfolder.Length; i++)
-                    tfolder[i] = tfolder[i].Substring(tfolder[i].LastIndexOf('\\') + 1);
+                    tfolder[i] = tfolder[i].Substring(tfolder[i].LastIndexOfAny(new char[] {'\\', '/'}) + 1);
                 subfolders = tfolder.ToList();
                 subfolders.Sort();
 
@@ -324,7 +324,7 @@ namespace Custom
                 // missing from FormatFilter's table is passed through as the pattern.
                 tfolder = Directory.GetFiles(cFolder, FormatFilter(cFilter));
                 for (i = 0; i < tfolder.Length; i++)
-                    tfolder[i] = tfolder[i].Substring(tfolder[i].LastIndexOf('\\') + 1);
+                    tfolder[i] = tfolder[i].Substring(tfolder[i].LastIndexOfAny(new char[] {'\\', '/'}) + 1);
                 files = tfolder.ToList();
                 files.Sort();
 

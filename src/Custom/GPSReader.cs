@@ -828,7 +828,7 @@ namespace Custom
             for (int i = 1; i < folders.Length; i++)
             {
                 // Rows show only the last path segment, the folder name.
-                maplist.Add(folders[i].Substring(folders[i].LastIndexOf('\\') + 1));
+                maplist.Add(folders[i].Substring(folders[i].LastIndexOfAny(new char[] {'\\', '/'}) + 1));
             }
         }
 

@@ -10,6 +10,7 @@ namespace Custom
     /// <summary>
     /// A point of interest. X holds longitude and Y latitude. Pict is a picture path or "nopict",
     /// Text is the description, and Tag is a map ID until Done turns it into a list file path.
+    /// POIs on the map keep in Tag the list file they were loaded from or saved to.
     /// </summary>
     public struct POI
     {
@@ -115,16 +116,16 @@ namespace Custom
 
 
         /// <summary>
-        /// Show mode adds no child controls. Coordinates are kept only as display strings, and Tag
-        /// is not copied.
+        /// Show mode adds no child controls. poi is the map's POI unchanged, Tag included, so
+        /// Delete can find it on the map and in its file.
         /// </summary>
         public POIPic(POI cp)
         {
             plat = cp.Y.ToString();
             plon = cp.X.ToString();
-            poi.Pict = cp.Pict;
-            // If the picture cannot be loaded, it falls back to "nopict", so paint shows "no
-            // picture" instead of failing.
+            poi = cp;
+            // If the picture cannot be loaded, pict stays null, so paint shows "no picture"
+            // instead of failing.
             if (cp.Pict != "nopict")
             {
                 try
@@ -133,11 +134,9 @@ namespace Custom
                 }
                 catch
                 {
-                    poi.Pict = "nopict";
                     pict = null;
                 }
             }
-            poi.Text = cp.Text;
             show = true;
 
             font = new Font("", 11, FontStyle.Regular);
@@ -253,10 +252,9 @@ namespace Custom
                 string errormsg = "";
                 try
                 {
-                    // Dots become commas before parsing with the current culture, so "12.5" and
-                    // "12,5" read the same where comma is the decimal mark.
-                    poi.X = Convert.ToDouble(lonbox.Text.Replace('.', ','));
-                    poi.Y = Convert.ToDouble(latbox.Text.Replace('.', ','));
+                    // "12.5" and "12,5" read the same whatever the culture's decimal mark.
+                    poi.X = Mtd.StringToDouble(lonbox.Text);
+                    poi.Y = Mtd.StringToDouble(latbox.Text);
                 }
                 catch
                 {
@@ -325,10 +323,10 @@ namespace Custom
 
             if (Index == 3)
             {
-                // Button2 makes "No" the default, so a hasty tap does not confirm.
-                if (MessageBox.Show("This POI will be deleted, are you sure?", " Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
-                {
-                }
+                // Button2 makes "No" the default, so a hasty tap does not confirm. No closes as
+                // OK does; Yes keeps Index 3, on which the host deletes the POI.
+                if (MessageBox.Show("This POI will be deleted, are you sure?", " Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                    Index = 2;
             }
             itemSelected(this, e);
         }

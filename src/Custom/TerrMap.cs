@@ -482,7 +482,7 @@ namespace Custom
                     folder = myList[0];
                 }
 
-                string foldername = folder.Substring(folder.LastIndexOf('\\')+1);
+                string foldername = folder.Substring(folder.LastIndexOfAny(new char[] {'\\', '/'})+1);
                 // The map file shares the folder's name. For example, "...\Alps" gives
                 // "...\Alps\Alps.txt". Tile files are then "...\Alps\Alps_zoom_y_x.png".
                 string mapfile = Path.Combine(folder, foldername) + ".txt";
@@ -907,7 +907,7 @@ namespace Custom
             string mid;
             if(mapName == null) return null;
             if(mapName == "default") return "default";
-            mid = mapName.Substring(mapName.LastIndexOf('\\')+1);
+            mid = mapName.Substring(mapName.LastIndexOfAny(new char[] {'\\', '/'})+1);
             // Raster map names carry the image extension and tile map names do not. For example,
             // "...\Alps\Alps.png" gives "Alps".
             if(!TileFlag) mid = mid.Substring(0, mid.LastIndexOf('.'));
@@ -918,7 +918,7 @@ namespace Custom
         {
             if(mapName == null) return null;
             if(mapName == "default") return "default";
-            return mapName.Substring(0, mapName.LastIndexOf('\\'));
+            return mapName.Substring(0, mapName.LastIndexOfAny(new char[] {'\\', '/'}));
         }
 
         /// <summary>
@@ -1305,7 +1305,7 @@ namespace Custom
             SaveTrackStep();
             // Saves the dots drawn on the center tile since the last tile change.
             if(TileFlag) RecycleCurrentTile();
-            string mid = ltf.Substring(ltf.LastIndexOf('\\')+1);
+            string mid = ltf.Substring(ltf.LastIndexOfAny(new char[] {'\\', '/'})+1);
             MessageBox.Show(mid.Substring(0, mid.LastIndexOf('.')) + "\nhas been successfully saved to file.\n\nLocation:\n" + dir, " Tracking Session Stopped");
         }
 
@@ -1629,7 +1629,7 @@ namespace Custom
                 // OnMouseMove.
                 g.DrawImage(Bmp, 0, 0, new Rectangle(bmpCX-w/2, bmpCY-h/2, w, h), GraphicsUnit.Pixel);
                 brush.Color = Color.DarkOrange;
-                g.DrawString(ltfBmp.Substring(ltfBmp.LastIndexOf('\\')+1), font, brush, 1, 1);
+                g.DrawString(ltfBmp.Substring(ltfBmp.LastIndexOfAny(new char[] {'\\', '/'})+1), font, brush, 1, 1);
                 DrawBmpControls(w, h, g);
             }
             g.Dispose();

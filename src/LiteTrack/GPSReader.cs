@@ -1052,7 +1052,7 @@ namespace LiteTrack
 			maplist.Add("default map [built-in]");
 			for(int i = 1; i < mapfiles.Length; i++)
 			{
-				maplist.Add(mapfiles[i].Substring(mapfiles[i].LastIndexOf('\\')+1));
+				maplist.Add(mapfiles[i].Substring(mapfiles[i].LastIndexOfAny(new char[] {'\\', '/'})+1));
 			}
 		}
 		
@@ -1081,6 +1081,8 @@ namespace LiteTrack
 			MapWizard.Size = new System.Drawing.Size(Width, Height-112);
 			Controls.Add(MapWizard);
 			MapWizard.KeyboardReset+=new EventHandler(MapWizard_KeyboardReset);
+			// Done or cancelled, the wizard returns to the map page (bar set 7 has no back key).
+			MapWizard.Exit+=delegate { NavigatorPanel(); };
 			MapWizard.BringToFront();
 			MapWizard.Focus();
 		}
@@ -1163,6 +1165,7 @@ namespace LiteTrack
 			// index only closes.
 			if(PoiPic.Index == 0) MessageBox.Show("Picture acquired!");
 			if(PoiPic.Index == 1) TrnMap.LoadAndSaveSinglePOI(PoiPic.poi);
+			if(PoiPic.Index == 3) TrnMap.DeletePOI(PoiPic.poi);
 			if(PoiPic.Index >= 1) ClearPOIPic();
 		}
 		

@@ -578,7 +578,7 @@ namespace LiteTrack
             zIndex = 0;
 
             if (mapdb == null) mapdb = new DBMap();
-            mapdb.InitConn(mapfile.Substring(mapfile.LastIndexOf("\\") + 1));
+            mapdb.InitConn(mapfile.Substring(mapfile.LastIndexOfAny(new char[] {'\\', '/'}) + 1));
             // wgsFlag is true only when the map database stores "0" in this info cell.
             wgsFlag = (mapdb.GetInfoAt(1, 1) == "0");
             mapW = Mtd.StringToDouble(mapdb.GetInfoAt(1, 2));
@@ -664,9 +664,9 @@ namespace LiteTrack
         {
             if (mapName == null) return null;
             if (mapName == "default") return "default";
-            // Gives the file name without folder or extension, for example "alps" from
-            // "Maps\alps.db".
-            string s = mapName.Substring(mapName.LastIndexOf('\\') + 1);
+            // Gives the file name without folder (cut at '\' or '/') or extension, for example
+            // "alps" from "Maps\alps.db" or "Maps/alps.db".
+            string s = mapName.Substring(mapName.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
             return s.Substring(0, s.LastIndexOf('.'));
         }
 
@@ -674,7 +674,7 @@ namespace LiteTrack
         {
             if (mapName == null) return null;
             if (mapName == "default") return "default";
-            return mapName.Substring(0, mapName.LastIndexOf('\\'));
+            return mapName.Substring(0, mapName.LastIndexOfAny(new char[] {'\\', '/'}));
         }
 
         private void SetupRecycle()
@@ -1081,7 +1081,7 @@ namespace LiteTrack
                             g.DrawLine(p, 7, h - 114, w - 8, h - 114);
 
                             br.Color = Color.OrangeRed;
-                            g.DrawString(ltf.Substring(ltf.LastIndexOf('\\') + 1),
+                            g.DrawString(ltf.Substring(ltf.LastIndexOfAny(new char[] {'\\', '/'}) + 1),
                                         new Font("Tahoma", 10, FontStyle.Regular), br, 12, h - 150);
 
                             g.DrawString("Covered\nSpd top\nSpd avg",
@@ -1270,7 +1270,7 @@ namespace LiteTrack
             // folder, so they survive the next redraw.
             if (TileFlag) RecycleCurrentTile();
             ltfBmp = null;
-            string s = ltf.Substring(ltf.LastIndexOf('\\') + 1);
+            string s = ltf.Substring(ltf.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
             MessageBox.Show(s.Substring(0, s.LastIndexOf('.')) + "\nhas been successfully saved to file." +
                     "\n\nLocation:\n" + dir, " Tracking Session Stopped");
         }
@@ -1558,6 +1558,8 @@ namespace LiteTrack
                 e = pBR.X; s = pBR.Y;
             }
             StreamReader sr = new StreamReader(poifile);
+            // Each POI keeps its file in Tag, as LoadAndSaveSinglePOI's do, for DeletePOI.
+            cp.Tag = poifile;
             string s0 = sr.ReadLine();
 
             while (s0 != null) {
@@ -1611,6 +1613,28 @@ namespace LiteTrack
                         " \"" + cp.Pict + "\" \"" + cp.Text + "\"");
             sw.Close();
             RefreshMap();
+        }
+
+        /// <summary>
+        /// Drops cp from the map and its line from its file (cp.Tag), then redraws the map as a
+        /// zoom change does.
+        /// </summary>
+        public void DeletePOI(POI cp)
+        {
+            POIbuf.Remove(cp);
+            // Lon and lat are compared as numbers, so a line written with either decimal mark
+            // matches.
+            File.WriteAllLines(cp.Tag, Array.FindAll(File.ReadAllLines(cp.Tag), s0 =>
+                !s0.EndsWith(" \"" + cp.Pict + "\" \"" + cp.Text + "\"") ||
+                Mtd.StringToDouble(s0.Split(' ')[0]) != cp.X ||
+                Mtd.StringToDouble(s0.Split(' ')[1]) != cp.Y));
+            if (RecFlag) SaveTrackStep();
+            if (ltf == null || ltf == "") {
+                ClearMap();
+                RedrawPOIs();
+                RefreshMap();
+            }
+            else LoadTrackToMap(ltf, false);
         }
 
         private void RedrawPOIs()
@@ -1900,7 +1924,6 @@ namespace LiteTrack
             g.Dispose();
             info.Dispose();
             b.Dispose();
-            b.Color = Color.Red;
             this.Image = Clip;
         }
 
@@ -2236,7 +2259,7 @@ namespace LiteTrack
                     }
                 }
                 b.Color = Color.DarkOrange;
-                g.DrawString(ltfBmp.Substring(ltfBmp.LastIndexOf('\\') + 1), f, b, 1, 1);
+                g.DrawString(ltfBmp.Substring(ltfBmp.LastIndexOfAny(new char[] {'\\', '/'}) + 1), f, b, 1, 1);
                 DrawBmpControls(w, h, g);
             }
             g.Dispose();

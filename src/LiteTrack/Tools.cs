@@ -213,7 +213,7 @@ namespace LiteTrack
             // The selected path must contain a dot, or this Substring throws; the GPX file is
             // written next to the LTF with the same base name and replaces any existing file.
             string pathLTF = ltf.Substring(0, ltf.LastIndexOf("."));
-            string nameLTF = pathLTF.Substring(pathLTF.LastIndexOf(@"\") + 1);
+            string nameLTF = pathLTF.Substring(pathLTF.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
 
             var text = new StreamReader(ltf);
             // The first line of the LTF is skipped, and the next nine lines are joined with "; "
@@ -269,7 +269,7 @@ namespace LiteTrack
             msgKml = "in progress..."; this.Refresh();
 
             string pathLTF = ltf.Substring(0, ltf.LastIndexOf("."));
-            string nameLTF = pathLTF.Substring(pathLTF.LastIndexOf(@"\") + 1);
+            string nameLTF = pathLTF.Substring(pathLTF.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
 
             var text = new StreamReader(ltf);
             text.ReadLine();
