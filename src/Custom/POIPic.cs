@@ -130,7 +130,8 @@ namespace Custom
             {
                 try
                 {
-                    pict = new Bitmap(cp.Pict);
+                    // Read through File, which maps the phone's '\' paths under Mono as GDI+ does not.
+                    pict = new Bitmap(new MemoryStream(File.ReadAllBytes(cp.Pict)));
                 }
                 catch
                 {
@@ -284,7 +285,7 @@ namespace Custom
                     File.Delete(poi.Pict);
                     if (!Directory.Exists(dir + "\\Pictures")) Directory.CreateDirectory(dir + "\\Pictures");
                     poi.Pict = dir + "\\Pictures\\POI-" + poi.Tag + Mtd.LocalTime(true) + ".png";
-                    pict.Save(poi.Pict, System.Drawing.Imaging.ImageFormat.Png);
+                    using (FileStream fs = File.Create(poi.Pict)) pict.Save(fs, System.Drawing.Imaging.ImageFormat.Png);
                 }
 
                 poi.Text = desc.Text.Replace('\n', '>').Replace('\r', '<');

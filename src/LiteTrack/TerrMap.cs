@@ -726,7 +726,7 @@ namespace LiteTrack
             int tmpN = TileY * tileWidth + TileX + 1;
             if (tmpN < 5121)
                 return mapdb.GetTileByIndex("Z" + tileZoom, tmpN);
-            int j = tmpN / 5120;
+            int j = (tmpN - 1) / 5120;
             tmpN -= 5120 * j;
             return mapdb.GetTileByIndex("Z" + tileZoom + "_" + j, tmpN);
         }
@@ -2211,7 +2211,8 @@ namespace LiteTrack
             if (suff == "jpg") f = System.Drawing.Imaging.ImageFormat.Jpeg;
             else if(suff == "gif") f = System.Drawing.Imaging.ImageFormat.Gif;
             else if (suff == "png") f = System.Drawing.Imaging.ImageFormat.Png;
-            Bmp.Save(file, f);
+            // Written through File, which maps the phone's '\' paths under Mono as GDI+ does not.
+            using (FileStream fs = File.Create(file)) Bmp.Save(fs, f);
         }
 
         public void ShowTrackBmp()
