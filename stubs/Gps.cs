@@ -104,7 +104,8 @@ namespace CustomGPS
                     state = new GpsDeviceState { FriendlyName = "NMEA replay\n" + Path.GetFileName(file),
                         DeviceState = GpsServiceState.On, ServiceState = GpsServiceState.On };
             }
-            if (DeviceStateChanged != null) DeviceStateChanged(this, new DeviceStateChangedEventArgs(state));
+            try { if (DeviceStateChanged != null) DeviceStateChanged(this, new DeviceStateChangedEventArgs(state)); }
+            catch (Exception) when (me != run) { return; }
             if (state == null) return;
 
             while (me == run)
@@ -116,7 +117,10 @@ namespace CustomGPS
                     pos = ReadFix();
                 }
                 if (pos == null) return;
-                if (LocationChanged != null) LocationChanged(this, new LocationChangedEventArgs(pos));
+                // A fix delivered while the receiver is being closed may find its listener gone:
+                // it is dropped, as the events that come after Close are.
+                try { if (LocationChanged != null) LocationChanged(this, new LocationChangedEventArgs(pos)); }
+                catch (Exception) when (me != run) { return; }
                 Thread.Sleep(1000);
             }
         }

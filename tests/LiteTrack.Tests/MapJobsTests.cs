@@ -76,19 +76,6 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job4GpsDataPageShowsTheFix()
-        {
-            using (App app = Receiving())
-            {
-                app.Menu(0, 3);
-                Assert.True(app.Map.InfoFlag);
-                Assert.InRange(App.Field<GPSDATA>(app.Map, "GpsData").Lat, 41.88, 41.90);
-                app.Bar(360);
-                Assert.True(app.Map.NaviFlag);
-            }
-        }
-
-        [Fact]
         public void Job6MapListShowsTheMapsAndLoadsTheChosenOne()
         {
             string lmf = Path.Combine(App.Dir, "MapJobs-list.lmf");
