@@ -202,8 +202,9 @@ namespace LiteTrack.Tests
         }
 
         /// <summary>
-        /// A level 100 x 60 tiles wide keeps tiles 1..5120 in "Z10" and the rest in "Z10_1";
-        /// tile 5120 and 5121 are told apart by colour, and rows past the last read "".
+        /// A level 100 x 110 tiles keeps tiles 1..5120 in "Z10", 5121..10240 in "Z10_1" and the
+        /// rest in "Z10_2"; the tiles at the table edges are told apart by colour, and rows past
+        /// the last read "".
         /// </summary>
         [Fact]
         public void TheLayoutSplitsALevelPast5120TilesAndEndsAtTheLastInfoRow()
@@ -230,11 +231,12 @@ namespace LiteTrack.Tests
                     };
                     sql("CREATE TABLE INFO (ID INTEGER PRIMARY KEY, C1 TEXT, C2 TEXT, C3 TEXT, C4 TEXT, C5 TEXT)");
                     sql("INSERT INTO INFO VALUES (1, '1', '-10,5', '20.25', '25', '-5')");
-                    sql("INSERT INTO INFO VALUES (2, '10', '500', '400', '599', '459')");
+                    sql("INSERT INTO INFO VALUES (2, '10', '500', '400', '599', '509')");
                     sql("CREATE TABLE Z10 (ID INTEGER PRIMARY KEY, IMG BLOB)");
                     sql("CREATE TABLE Z10_1 (ID INTEGER PRIMARY KEY, IMG BLOB)");
                     tile("Z10", 5120, Color.Red);
                     tile("Z10_1", 1, Color.Blue);
+                    tile("Z10_1", 5120, Color.Green);
                 }
                 DBMap db = Db("MapFile-split");
                 Assert.Equal("-10,5", db.GetInfoAt(1, 2));
@@ -248,6 +250,7 @@ namespace LiteTrack.Tests
                     Func<int, int, int> at = (x, y) => ((Bitmap)App.Call(app.Map, "GetTile", x, y)).GetPixel(5, 5).ToArgb();
                     Assert.Equal(Color.Red.ToArgb(), at(19, 51));       // index 51 * 100 + 19 + 1 = 5120
                     Assert.Equal(Color.Blue.ToArgb(), at(20, 51));      // 5121: tile 1 of Z10_1
+                    Assert.Equal(Color.Green.ToArgb(), at(39, 102));    // 10240: tile 5120 of Z10_1
                     Assert.Equal(Color.White.ToArgb(), at(100, 0));     // outside the level: blank
                 }
             }
