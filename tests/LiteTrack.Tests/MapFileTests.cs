@@ -201,6 +201,63 @@ namespace LiteTrack.Tests
             finally { Delete("MapFile-a", "MapFile-b"); }
         }
 
+        static string Sample([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "sample.nmea"));
+        }
+
+        /// <summary>
+        /// Zoom 15-16 around the sample's walk in Rome: the track's start and a POI typed beside it
+        /// are drawn on the tiles at their places, at 15, at 16 and back at 15.
+        /// </summary>
+        [Fact]
+        public void TrackAndPoiOnATiledMapSurviveAZoom()
+        {
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
+            try
+            {
+                using (App app = new App())
+                {
+                    OSMapPicker w = OpenWizard(app);
+                    w.tbName.Text = "MapFile-rome";
+                    w.tbMapW.Text = "12.485"; w.tbMapN.Text = "41.893"; w.tbMapE.Text = "12.497"; w.tbMapS.Text = "41.886";
+                    for (int i = 0; i < 20; i++) app.Tap(w, 315, i < 10 ? 396 : 336);     // to zoom 16, from 15
+                    app.Tap(w, 240, 472);
+                    ListAction(app, 1, "MapFile-rome.lmf");
+                    app.Menu(0, 0);
+                    Assert.True(app.WaitFor(() => app.Status == "Receiving", 15000));
+                    app.Menu(2, 0);
+                    System.Collections.ArrayList buf = Field<System.Collections.ArrayList>(app, "buffer");
+                    double lat = (double)buf[0], lon = (double)buf[1];
+                    app.Pump(3000);
+                    app.Tap(app.Map, app.Map.Width - 50, app.Map.Height - 50);
+                    foreach (string[] b in new[] { new[] { "desc", "MapFile poi" }, new[] { "lonbox", "12.488" }, new[] { "latbox", "41.8915" } })
+                        App.Field<TextBox>(app.Reader.PoiPic, b[0]).Text = b[1];
+                    app.Tap(app.Reader.PoiPic, 380, 230);                   // Done
+                    Func<double, double, Point> on = (x, y) => Mtd.CoordsToMapPoint(new Size(1280, 1280),
+                        Field<double>(app, "mapW"), Field<double>(app, "mapN"), Field<double>(app, "mapE"), Field<double>(app, "mapS"), x, y, false);
+                    int red = Color.Red.ToArgb(), h = app.Map.Height;
+                    for (int z = 15; z < 18; z++)
+                    {
+                        if (z > 15) app.Tap(app.Map, z == 16 ? 30 : 70, h - 60);    // zoom in, then out
+                        Assert.Equal(z == 16 ? 16 : 15, Field<int>(app, "tileZoom"));
+                        Bitmap canvas = Field<Bitmap>(app, "Map");
+                        Point f = on(12.488, 41.8915), t = on(lon, lat);
+                        Assert.Equal(red, canvas.GetPixel(f.X + 6, f.Y - 6).ToArgb());     // the flag's cloth
+                        // Redrawn from the file, the track's first point gets a sprite: a red
+                        // triangle from the point along the heading.
+                        if (z > 15) Assert.Contains(red, Enumerable.Range(0, 81).Select(i => canvas.GetPixel(t.X - 4 + i % 9, t.Y - 4 + i / 9).ToArgb()));
+                    }
+                    app.Menu(2, 1);
+                }
+            }
+            finally
+            {
+                Delete("MapFile-rome");
+                foreach (string f in Directory.GetFiles(App.Docs, "*MapFile-rome*")) File.Delete(f);
+            }
+        }
+
         /// <summary>
         /// A level 100 x 110 tiles keeps tiles 1..5120 in "Z10", 5121..10240 in "Z10_1" and the
         /// rest in "Z10_2"; the tiles at the table edges are told apart by colour, and rows past
