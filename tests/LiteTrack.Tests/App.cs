@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -46,6 +47,27 @@ namespace LiteTrack.Tests
             Form.Bounds = Screen.PrimaryScreen.Bounds;
             Reader = Field<GPSReader>(Form, "gpsr");
             Pump(300);
+        }
+
+        /// <summary>The stubs/ folder of the checkout; Sample is its NMEA walk.</summary>
+        public static string Stubs([CallerFilePath] string here = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs"));
+        }
+
+        public static string Sample { get { return Path.Combine(Stubs(), "sample.nmea"); } }
+
+        /// <summary>
+        /// Starts the program with the given NMEA file and, without settings, turns the GPS on
+        /// (GPS menu 0); waits until it receives.
+        /// </summary>
+        public static App Receiving(string nmea, params string[] cfg)
+        {
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", nmea);
+            App app = new App(cfg);
+            if (cfg.Length == 0) app.Menu(0, 0);
+            Xunit.Assert.True(app.WaitFor(() => app.Status == "Receiving", 15000));
+            return app;
         }
 
         public static T Field<T>(object o, string name)

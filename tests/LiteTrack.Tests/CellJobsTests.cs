@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Custom;
 using Xunit;
@@ -26,12 +25,7 @@ namespace LiteTrack.Tests
         public Services()
         {
             Directory.CreateDirectory(Data);
-            Run("dotnet", "build \"" + Path.Combine(Stubs(), "Services", "Services.csproj") + "\" -o \"" + Path.Combine(Data, "bin") + "\"");
-        }
-
-        private static string Stubs([CallerFilePath] string here = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs"));
+            Run("dotnet", "build \"" + Path.Combine(App.Stubs(), "Services", "Services.csproj") + "\" -o \"" + Path.Combine(Data, "bin") + "\"");
         }
 
         private static void Run(string file, string args)

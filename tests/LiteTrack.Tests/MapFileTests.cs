@@ -201,11 +201,6 @@ namespace LiteTrack.Tests
             finally { Delete("MapFile-a", "MapFile-b"); }
         }
 
-        static string Sample([System.Runtime.CompilerServices.CallerFilePath] string here = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "sample.nmea"));
-        }
-
         /// <summary>
         /// Zoom 15-16 around the sample's walk in Rome: the track's start and a POI typed beside it
         /// are drawn on the tiles at their places, at 15, at 16 and back at 15.
@@ -213,7 +208,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void TrackAndPoiOnATiledMapSurviveAZoom()
         {
-            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             try
             {
                 using (App app = new App())

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Custom;
 using Xunit;
@@ -16,20 +15,6 @@ namespace LiteTrack.Tests
     public class MapJobsTests
     {
         private static readonly Size World = new Size(1024, 512);
-
-        private static string Sample([CallerFilePath] string here = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "sample.nmea"));
-        }
-
-        private static App Receiving()
-        {
-            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
-            App app = new App();
-            app.Menu(0, 0);
-            Assert.True(app.WaitFor(() => app.Status == "Receiving", 15000));
-            return app;
-        }
 
         /// <summary>
         /// A track of 21 points from Rome 3° north-east, its stats written with a ',' mark.
@@ -122,7 +107,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void Job11RecordingWritesATrackFile()
         {
-            using (App app = Receiving())
+            using (App app = App.Receiving(App.Sample))
             {
                 app.Menu(2, 0);
                 Assert.True(app.Map.RecFlag);

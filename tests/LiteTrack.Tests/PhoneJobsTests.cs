@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using CustomGPS;
 using Xunit;
@@ -15,27 +14,12 @@ namespace LiteTrack.Tests
     /// </summary>
     public class PhoneJobsTests
     {
-        private static string Sample([CallerFilePath] string here = "")
-        {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "sample.nmea"));
-        }
-
-        /// <summary>Starts the program with the given NMEA file and, when asked, turns the GPS on until it receives.</summary>
-        private static App Receiving(string nmea, params string[] cfg)
-        {
-            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", nmea);
-            App app = new App(cfg);
-            if (cfg.Length == 0) app.Menu(0, 0);
-            Assert.True(app.WaitFor(() => app.Status == "Receiving", 15000));
-            return app;
-        }
-
         private static GPSDATA MapData(App app) { return App.Field<GPSDATA>(app.Map, "GpsData"); }
 
         [Fact]
         public void GpsOnSearchesThenReceivesAndTheMarkFollowsTheFixesUntilStopped()
         {
-            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             using (App app = new App())
             {
                 app.Menu(0, 0);
@@ -64,7 +48,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void SatelliteChartShowsTheSatellitesAndATapShowsOne()
         {
-            using (App app = Receiving(Sample()))
+            using (App app = App.Receiving(App.Sample))
             {
                 app.Menu(0, 2);
                 SatsMap chart = App.Field<SatsMap>(app.Reader, "SatMap");
@@ -82,7 +66,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void GpsDataPageShowsTheSamplesValues()
         {
-            using (App app = Receiving(Sample()))
+            using (App app = App.Receiving(App.Sample))
             {
                 app.Menu(0, 3);
                 Assert.True(app.Map.InfoFlag);
@@ -98,7 +82,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void NewPoiWithAPictureIsSaved()
         {
-            using (App app = Receiving(Sample()))
+            using (App app = App.Receiving(App.Sample))
             {
                 app.Tap(app.Map, app.Map.Width - 40, app.Map.Height - 40);
                 Custom.POIPic dlg = app.Reader.PoiPic;
@@ -120,7 +104,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void GadgetFollowsTheHeadingChangesPageOnSwipeShowsTheDeviceAndClosesOnTap()
         {
-            using (App app = Receiving(Sample()))
+            using (App app = App.Receiving(App.Sample))
             {
                 GadgetBox gadget = app.Reader.Gadget;
                 app.Tap(app.Map, app.Map.Width - 35, 80);
@@ -146,7 +130,7 @@ namespace LiteTrack.Tests
         {
             string outbox = Path.Combine(App.Dir, "SmsOutbox.txt");
             File.Delete(outbox);
-            using (App app = Receiving(Sample(), "default", "", "5551234", "0", "True", "False", "False"))
+            using (App app = App.Receiving(App.Sample, "default", "", "5551234", "0", "True", "False", "False"))
             {
                 App.Answer = "OK";
                 app.Tap(app.Map, app.Map.Width - 35, 147);
@@ -159,7 +143,7 @@ namespace LiteTrack.Tests
         {
             string outbox = Path.Combine(App.Dir, "SmsOutbox.txt");
             File.Delete(outbox);
-            using (App app = Receiving(Sample()))
+            using (App app = App.Receiving(App.Sample))
             {
                 app.Tap(app.Map, app.Map.Width - 35, 147);
                 Assert.Contains(App.Messages, m => m.Contains("Recipient number has not been set"));
@@ -175,7 +159,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void KeyButtonAndPhoneKey3ToggleTheKeyboardAndPhoneKey2ReturnsToTheMap()
         {
-            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", Sample());
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             using (App app = new App())
             {
                 app.Tap(app.Map, app.Map.Width - 40, app.Map.Height - 40);

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Custom;
 using Xunit;
@@ -16,12 +15,6 @@ namespace LiteTrack.Tests
     public class SettingsPoiTests
     {
         private static readonly Size World = new Size(1024, 512);
-
-        private static void UseSample([CallerFilePath] string here = "")
-        {
-            Environment.SetEnvironmentVariable("GPS_NMEA_FILE",
-                Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "stubs", "sample.nmea")));
-        }
 
         private static string[] Cfg()
         {
@@ -46,7 +39,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void Job18SettingsAreSavedAndHoldAfterARestart()
         {
-            UseSample();
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             string[] saved;
             using (App app = new App())
             {
@@ -79,7 +72,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void Job17GpsSleepsAfterAFixAndWakesAfterThePeriod()
         {
-            UseSample();
+            Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             using (App app = new App("default", "", "", "10000", "True", "False", "False"))
             {
                 Assert.True(app.WaitFor(() => app.Status == "Sleeping", 20000));
