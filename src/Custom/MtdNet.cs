@@ -24,10 +24,9 @@ namespace Custom
             {
                 try
                 {
-                    string url = Environment.GetEnvironmentVariable("SERVICES_URL");
-                    if (string.IsNullOrEmpty(url)) throw new WebException("no service");
-                    text = location + "\n\n" + new WebClient().DownloadString(url.TrimEnd('/') +
-                        "/weather?location=" + Uri.EscapeDataString(location.Trim()));
+                    string url = ServiceUrl("weather?location=" + Uri.EscapeDataString(location.Trim()));
+                    if (url == null) throw new WebException("no service");
+                    text = location + "\n\n" + new WebClient().DownloadString(url);
                 }
                 catch (WebException)
                 {
@@ -40,12 +39,22 @@ namespace Custom
         }
 
         /// <summary>
+        /// The address of path at the services, or null when SERVICES_URL is unset.
+        /// </summary>
+        public static string ServiceUrl(string path)
+        {
+            string url = Environment.GetEnvironmentVariable("SERVICES_URL");
+            if (string.IsNullOrEmpty(url)) return null;
+            return url.TrimEnd('/') + "/" + path;
+        }
+
+        /// <summary>
         /// Whether the services answer within timeout milliseconds.
         /// </summary>
         public static bool IsConnected(int timeout)
         {
-            string url = Environment.GetEnvironmentVariable("SERVICES_URL");
-            if (string.IsNullOrEmpty(url)) return false;
+            string url = ServiceUrl("");
+            if (url == null) return false;
             try
             {
                 HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(url);

@@ -229,8 +229,6 @@ namespace Custom
                 MessageBox.Show("The bounds W, N, E, S must be numbers.", " Map wizard");
                 return;
             }
-            // The tile service is the base URL in SERVICES_URL; unset means no service.
-            string url = Environment.GetEnvironmentVariable("SERVICES_URL");
             if (vsSource.Index < 2 && !Mtd.IsConnected(3000))
             {
                 MessageBox.Show("No map service: cannot connect.", " Map wizard");
@@ -256,11 +254,11 @@ namespace Custom
                 // One transaction, so the tiles are not written to disk one by one.
                 Exec(cn, "BEGIN");
                 Exec(cn, "CREATE TABLE INFO (ID INTEGER PRIMARY KEY, C1 TEXT, C2 TEXT, C3 TEXT, C4 TEXT, C5 TEXT)");
-                if (vsSource.Index == 0) MakeTiledMap(cn, b, url);
+                if (vsSource.Index == 0) MakeTiledMap(cn, b);
                 else
                 {
                     Exec(cn, "CREATE TABLE Img (ID INTEGER PRIMARY KEY, IMG BLOB)");
-                    if (vsSource.Index == 1) MakeAutoscaleMap(cn, b, url);
+                    if (vsSource.Index == 1) MakeAutoscaleMap(cn, b);
                     else
                     {
                         // The file must be a picture that can be opened.
@@ -291,7 +289,7 @@ namespace Custom
         /// Info row 1: Web Mercator and the edges of the last level's tiles, which every level
         /// covers; rows 2..: one level each. Tiles go row by row into table "Z" + zoom.
         /// </summary>
-        private void MakeTiledMap(SQLiteConnection cn, double[] b, string url)
+        private void MakeTiledMap(SQLiteConnection cn, double[] b)
         {
             int z1 = Convert.ToInt32(vsZoom1.Value), z2 = Convert.ToInt32(vsZoom2.Value);
             int[] t = TileRange(b, z2);
@@ -309,7 +307,7 @@ namespace Custom
                     for (int x = t[0]; x <= t[2]; x++)
                     {
                         ShowMessage("Downloading tile " + (++n) + " of " + all);
-                        AddImage(cn, "Z" + z, (y - t[1]) * w + (x - t[0]) + 1, GetTile(url, z, x, y));
+                        AddImage(cn, "Z" + z, (y - t[1]) * w + (x - t[0]) + 1, GetTile(z, x, y));
                     }
             }
         }
@@ -318,7 +316,7 @@ namespace Custom
         /// One Web Mercator picture of the bounds at the highest zoom whose picture stays within
         /// MAXSIDE both ways; info row 1 holds the edges of its pixels.
         /// </summary>
-        private void MakeAutoscaleMap(SQLiteConnection cn, double[] b, string url)
+        private void MakeAutoscaleMap(SQLiteConnection cn, double[] b)
         {
             int z = 18;
             PointD nw, se;
@@ -337,7 +335,7 @@ namespace Custom
                 for (int x = px / 256; x <= (px + pw - 1) / 256; x++)
                 {
                     ShowMessage("Zoom " + z + ": downloading tile " + (++n) + " of " + all);
-                    Image tile = Image.FromStream(new MemoryStream(GetTile(url, z, x, y)));
+                    Image tile = Image.FromStream(new MemoryStream(GetTile(z, x, y)));
                     g.DrawImage(tile, x * 256 - px, y * 256 - py, 256, 256);
                     tile.Dispose();
                 }
@@ -351,10 +349,10 @@ namespace Custom
             AddImage(cn, "Img", 1, ms.ToArray());
         }
 
-        private byte[] GetTile(string url, int z, int x, int y)
+        private byte[] GetTile(int z, int x, int y)
         {
             WebClient wc = new WebClient();
-            byte[] data = wc.DownloadData(url + "tiles/" + z + "/" + x + "/" + y + ".png");
+            byte[] data = wc.DownloadData(Mtd.ServiceUrl("tiles/" + z + "/" + x + "/" + y + ".png"));
             wc.Dispose();
             return data;
         }

@@ -29,12 +29,11 @@ namespace LiteTrack
         public static PointD GetLocation(uint[] cell)
         {
             PointD pd = new PointD(0d, NODATA);
-            string url = Environment.GetEnvironmentVariable("SERVICES_URL");
-            if (string.IsNullOrEmpty(url)) return pd;
+            string url = Mtd.ServiceUrl("cell?cellid=" + cell[0] + "&lac=" + cell[1] + "&mcc=" + cell[2] + "&mnc=" + cell[3]);
+            if (url == null) return pd;
             try
             {
-                string answer = new WebClient().DownloadString(url.TrimEnd('/') + "/cell?cellid=" + cell[0] +
-                    "&lac=" + cell[1] + "&mcc=" + cell[2] + "&mnc=" + cell[3]);
+                string answer = new WebClient().DownloadString(url);
                 // The service answers "lon,lat".
                 string[] f = answer.Trim().Split(',');
                 pd.X = double.Parse(f[0], CultureInfo.InvariantCulture);
