@@ -148,6 +148,12 @@ public class GadgetBox : PictureBox
     else if (iIndex == 2) Mtd.DrawWeatherForecast(wLocation, e.Graphics, 0, 0);
   }
 
+  protected override void OnPaintBackground(PaintEventArgs e)
+  {
+    // The status page keeps the previous frame but on the paint that redraws power and memory.
+    if ((iIndex != 3) || (StatusTicks == 0)) base.OnPaintBackground(e);
+  }
+
   protected override void OnMouseDown(MouseEventArgs e)
   {
     mX = e.X;
@@ -286,11 +292,12 @@ public class GadgetBox : PictureBox
             // At lowest priority the thread runs only when nothing else wants the CPU, so its own
             // run time measures idle time.
             ThIdle.Priority = ThreadPriority.Lowest;
+            // The thread sleeps by this interval, so it is set before the thread starts.
+            timer.Interval = 1000;
             ThIdle.Start();
 
             // 0 makes the first paint redraw the background, power and memory.
             StatusTicks = 0;
-            timer.Interval = 1000;
             timer.Enabled = true;
           }
     // Cleared so the release that ends a swipe does not raise CloseBox.

@@ -1897,7 +1897,7 @@ namespace LiteTrack
                     Math.Round(GpsData.Spd * 0.539957, 1) + " kts" + '\n' +
                     GpsData.DOP + sep + GpsData.DOPh + sep + GpsData.DOPv + '\n' +
                     GpsData.Sats + '\n' +
-                    GpsData.Time.Substring(9);
+                    GpsData.Time.Substring(GpsData.Time.IndexOf(' ') + 1);
                 }
             }
             else {
@@ -1910,7 +1910,7 @@ namespace LiteTrack
                     "--" + '\n' +
                     "--" + '\n' + (GpsRawData.DOP) + sep + GpsRawData.DOPh + sep + GpsRawData.DOPv + '\n' +
                     GpsRawData.Sats + '\n' +
-                    GpsRawData.Time.Substring(9);
+                    GpsRawData.Time.Substring(GpsRawData.Time.IndexOf(' ') + 1);
                 }
                 else {
                     s = "--" + '\n' +

@@ -42,6 +42,12 @@ namespace LiteTrack.Tests
             boxes.Start();
             Form = new FormGR();
             Form.Show();
+            // The splash runs its own message loop on another thread, and Mono's X11 driver keeps
+            // one hover timer for all threads: this thread pumps once the splash has closed, on
+            // its next tick now that the tracker is built.
+            int ticks = Custom.Intro.count;
+            for (int i = 0; i < 60 && Custom.Intro.count == ticks; i++) System.Threading.Thread.Sleep(50);
+            System.Threading.Thread.Sleep(300);
             // Xvfb has no window manager to maximize the window: give it the whole screen.
             Form.WindowState = FormWindowState.Normal;
             Form.Bounds = Screen.PrimaryScreen.Bounds;

@@ -41,6 +41,7 @@ namespace LiteTrack.Tests
         static string Picture()
         {
             string file = @"\My Documents\MapFile-photo.png";
+            Directory.CreateDirectory(@"\My Documents");
             using (Bitmap b = new Bitmap(300, 200))
             using (MemoryStream ms = new MemoryStream())
             {

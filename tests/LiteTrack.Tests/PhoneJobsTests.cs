@@ -76,6 +76,24 @@ namespace LiteTrack.Tests
                 Assert.InRange(d.Spd, 15f, 20f);
                 Assert.InRange(d.Alt, 75f, 80f);
                 Assert.Contains("09:30:", d.Time);
+                // The GMT line, the tenth, is the time of day whatever the length of the date.
+                Bitmap page = (Bitmap)app.Map.Image;
+                using (Bitmap want = new Bitmap(page.Width, page.Height))
+                using (Graphics g = Graphics.FromImage(want))
+                using (Font f = new Font("Tahoma", 13f, FontStyle.Bold | FontStyle.Italic))
+                {
+                    g.Clear(Color.White);
+                    g.DrawString(new string('\n', 9) + DateTime.Parse(d.Time).ToLongTimeString(), f, Brushes.Black, page.Width / 2 - 10, 10);
+                    int dark = 0, differ = 0;
+                    for (int y = 0; y < page.Height; y++)
+                        for (int x = page.Width / 2 - 10; x < page.Width; x++)
+                            if (want.GetPixel(x, y).GetBrightness() < 0.4f)
+                            {
+                                dark++;
+                                if (page.GetPixel(x, y).GetBrightness() >= 0.4f) differ++;
+                            }
+                    Assert.InRange(differ, 0, dark / 10);
+                }
             }
         }
 
@@ -115,7 +133,20 @@ namespace LiteTrack.Tests
                 app.Drag(gadget, new Point(200, 120), new Point(40, 120));
                 app.Drag(gadget, new Point(200, 120), new Point(40, 120));
                 Assert.Equal(3, gadget.iIndex);
+                // Entered from the weather page, whose timer ticks every two minutes.
+                app.Drag(gadget, new Point(200, 120), new Point(40, 120));
+                app.Drag(gadget, new Point(40, 120), new Point(200, 120));
+                Assert.Equal(3, gadget.iIndex);
                 Assert.True(app.WaitFor(() => App.Field<ulong>(gadget, "OldResult") != 0, 5000));
+                // The memory panel stays between the paints that redraw it.
+                using (Bitmap shot = new Bitmap(1, 1))
+                using (Graphics g = Graphics.FromImage(shot))
+                    for (int i = 0; i < 4; i++)
+                    {
+                        app.Pump(700);
+                        g.CopyFromScreen(gadget.PointToScreen(new Point(150, 100)), Point.Empty, shot.Size);
+                        Assert.NotEqual(Color.Black.ToArgb(), shot.GetPixel(0, 0).ToArgb());
+                    }
                 GadgetBox.SYSTEM_POWER_STATUS_EX2 pow = App.Field<GadgetBox.SYSTEM_POWER_STATUS_EX2>(gadget, "SystemPowerStatusEx2");
                 Assert.Equal(100, pow.BatteryLifePercent);
                 Assert.InRange(pow.BatteryVoltage, 1000u, 9999u);

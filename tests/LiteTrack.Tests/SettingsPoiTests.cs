@@ -150,6 +150,7 @@ namespace LiteTrack.Tests
         [Fact]
         public void PathsWithSlashesGivePlainNames()
         {
+            Directory.CreateDirectory(App.Docs + @"\Pictures");
             using (App app = new App())
             {
                 typeof(TerrMap).GetField("mapName", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
