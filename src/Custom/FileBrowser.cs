@@ -78,7 +78,12 @@ namespace Custom
 
         public void SaveDialog(string fileFullPath, string ext)
         {
-            if (!fileFullPath.Contains("\\")) iniFolder = "\\";
+            // A plain file name goes to the root; it is the name the dialog offers.
+            if (fileFullPath.IndexOfAny(new char[] {'\\', '/'}) < 0)
+            {
+                iniFolder = "\\";
+                iniFile = fileFullPath;
+            }
             else
             {
                 int x = fileFullPath.LastIndexOfAny(new char[] {'\\', '/'});
@@ -105,6 +110,10 @@ namespace Custom
         private void ShowDialog()
         {
             this.Controls.Clear();
+            // Each dialog starts at its first filter, without the input row of an earlier save
+            // dialog: an index into an earlier list means nothing in the new one.
+            cFilter = 0;
+            tbf = null;
             int Ypos = 0;
             lab = new FileBrowserLabel((Bitmap)resources.GetObject("FolderOpen"), iniFolder);
             this.Controls.Add(lab);
@@ -112,8 +121,6 @@ namespace Custom
             if (dialogType == 1)
             {
                 Ypos = 48;
-                // cFilter carries over between dialogs, so it must stay below filters.Length for
-                // the new filter list.
                 tbf = new FileBrowserInput((Bitmap)resources.GetObject("FileSave"), iniFile, filters[cFilter]);
                 tbf.FilterMenu += new EventHandler(bar_Menu);
                 this.Controls.Add(tbf);
@@ -307,6 +314,7 @@ namespace Custom
             /// </summary>
             public void ShowDialog()
             {
+                foreach (Control c in this.Controls.Cast<Control>().ToArray()) c.Dispose();
                 this.Controls.Clear();
                 string[] tfolder;
                 int i;
@@ -453,8 +461,9 @@ namespace Custom
                 // The row is at least the screen width minus 26 px. Longer names make it wider,
                 // and AutoScroll on the box lets it scroll sideways. The 60 px leaves room for the
                 // icon column, since text is drawn at x 56.
-                int w = 60 + 
-                    (int)base.CreateGraphics().MeasureString(text, new Font("Tahoma", 12, FontStyle.Regular)).Width;
+                int w;
+                using (Graphics g = base.CreateGraphics()) using (Font f = new Font("Tahoma", 12, FontStyle.Regular))
+                    w = 60 + (int)g.MeasureString(text, f).Width;
                 if (w < Screen.PrimaryScreen.WorkingArea.Width - 26) w = Screen.PrimaryScreen.WorkingArea.Width - 26;
                 base.Size = new Size(w, 48);
                 SetStyle(0);
@@ -478,7 +487,8 @@ namespace Custom
             {
                 if (iicon != null)
                     e.Graphics.DrawImage(iicon, 0, 0);
-                e.Graphics.DrawString(itext, new Font("Tahoma", 12, FontStyle.Regular), new SolidBrush(Color.Black), 56, 0);
+                using (Font f = new Font("Tahoma", 12, FontStyle.Regular)) using (SolidBrush b = new SolidBrush(Color.Black))
+                    e.Graphics.DrawString(itext, f, b, 56, 0);
                 e.Graphics.DrawLine(pen, 0, 47, Screen.PrimaryScreen.WorkingArea.Width, 47);
             }
 

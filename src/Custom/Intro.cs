@@ -116,6 +116,13 @@ namespace Custom
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                timer.Dispose();
+                pen.Dispose();
+                font.Dispose();
+                brush.Dispose();
+            }
             base.Dispose(disposing);
         }
 

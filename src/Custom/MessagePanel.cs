@@ -130,7 +130,7 @@ namespace Custom
         private int GetResult(int mX, int mY)
         {
             // The top row answers between y 140 and 220, the bottom row between 240 and 320, and
-            // edges do not count.
+            // edges do not count. The third button is in the top row unless there are four.
             if (mY < 140 || mY > 320) return 0;
             if (bt1 != "" )
                 if (mY< 220 && (mX > bt1p.X)  && (mX < bt1p.X + 140) )
@@ -139,7 +139,7 @@ namespace Custom
                 if (mY < 220 && (mX > bt2p.X) && (mX < bt2p.X + 140))
                     return 2;
             if (bt3 != "" )
-                if (mY > 240 && (mX > bt3p.X) && (mX < bt3p.X + 140))
+                if ((bt3p.Y == 140 ? mY < 220 : mY > 240) && (mX > bt3p.X) && (mX < bt3p.X + 140))
                     return 3;
             if (bt4 != "")
                 if (mY > 240 && (mX > bt4p.X) && (mX < bt4p.X + 140))

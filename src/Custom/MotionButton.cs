@@ -35,6 +35,7 @@ namespace Custom
         public int Delay = 100;
         public int Loops = 1;
         private int iLoops = 0;
+        private Thread thr;
 
         #endregion
 
@@ -76,6 +77,19 @@ namespace Custom
         }
 
         #region Method overriding
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // The animation draws through gra until it ends.
+                if (thr != null) thr.Join();
+                gra.Dispose();
+                if (bitmap != null) bitmap.Dispose();
+                if (clip != null) clip.Dispose();
+            }
+            base.Dispose(disposing);
+        }
 
         protected override void OnResize(EventArgs e)
         {
@@ -120,6 +134,8 @@ namespace Custom
 
         public void StartMotion()
         {
+            // A press while the animation runs starts no second one.
+            if (thr != null && thr.IsAlive) return;
             iLoops = 0;
             // lastFrame 0 means every frame in the strip, e.g. 240 px wide with FrameWidth 60
             // gives 4.
@@ -129,7 +145,7 @@ namespace Custom
 
             // The animation runs on its own thread and draws through the Graphics created in the
             // constructor.
-            Thread thr = new Thread(new ThreadStart(Motion));
+            thr = new Thread(new ThreadStart(Motion));
             thr.Start();
         }
 
@@ -162,7 +178,7 @@ namespace Custom
 
             Brush brush = new SolidBrush(Color.White);
             SizeF msize = gra.MeasureString(Label, Font);
-            gra.DrawString(Label, Font, brush, destRect.Width / 2 - msize.Width / 2, destRect.Height - msize.Height / 2);
+            gra.DrawString(Label, Font, brush, destRect.Width / 2 - msize.Width / 2, destRect.Height / 2 - msize.Height / 2);
             brush.Dispose();
         }
     }

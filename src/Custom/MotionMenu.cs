@@ -125,7 +125,7 @@ namespace Custom
 
             Brush brush = new SolidBrush(Color.White);
             SizeF msize = gra.MeasureString(Labels[index], Font);
-            gra.DrawString(Labels[index], Font, brush, destRect.Width / 2 - msize.Width / 2, destRect.Height - msize.Height / 2);
+            gra.DrawString(Labels[index], Font, brush, destRect.Width / 2 - msize.Width / 2, destRect.Y + destRect.Height / 2 - msize.Height / 2);
             brush.Dispose();
         }
 

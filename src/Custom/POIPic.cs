@@ -184,7 +184,7 @@ namespace Custom
 
             Pen p = new Pen(Color.Black);
             g.DrawLine(p, 280, 270, Width, 270);
-            g.DrawLine(p, 280, 270, 260, Height);
+            g.DrawLine(p, 280, 270, 280, Height);
             p.Dispose();
 
             brush.Dispose();
@@ -216,8 +216,9 @@ namespace Custom
         private void MouseDownAddPOI(System.Windows.Forms.MouseEventArgs e)
         {
             // Only x 326..446 counts as a hit. That matches Done and Cancel but only the right
-            // part of the wider Attach button.
+            // part of the wider Attach button. A tap in that column on no button chooses none.
             if (e.X < 326 || e.X > 446) return;
+            Index = -1;
 
             Graphics g = CreateGraphics();
             if (e.Y > 87 && e.Y < 176)
@@ -277,11 +278,12 @@ namespace Custom
 
                 if (list.SelectedIndex == 0) poi.Tag = "Common";
 
-                // The bitmap must be loaded before the camera file is deleted. It is then re-saved
-                // as PNG under Pictures, named by tag and local time.
+                // The bitmap must be loaded before the camera file is deleted, read into memory so
+                // that it holds no file open. It is then re-saved as PNG under Pictures, named by
+                // tag and local time.
                 if (poi.Pict != "nopict")
                 {
-                    pict = new Bitmap(poi.Pict);
+                    pict = new Bitmap(new MemoryStream(File.ReadAllBytes(poi.Pict)));
                     File.Delete(poi.Pict);
                     if (!Directory.Exists(dir + "\\Pictures")) Directory.CreateDirectory(dir + "\\Pictures");
                     poi.Pict = dir + "\\Pictures\\POI-" + poi.Tag + Mtd.LocalTime(true) + ".png";

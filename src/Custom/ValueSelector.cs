@@ -40,19 +40,20 @@ namespace Custom
             Graphics g = e.Graphics;
             Pen bpen = new Pen(Color.Black, 2);
             SolidBrush xbrush = new SolidBrush(Color.Red);
-            g.DrawString(desc, new Font("Tahoma",8, FontStyle.Bold), xbrush, 5, 8);
+            using (Font f = new Font("Tahoma",8, FontStyle.Bold)) g.DrawString(desc, f, xbrush, 5, 8);
             xbrush.Color = Color.Black;
             // Long paths keep their first folder and as many trailing parts as fit in 18
             // characters, e.g. "Storage\Projects\Survey\Points\file.csv" becomes
-            // "Storage\...\Points\file.csv". The shortened form is stored back into path.
+            // "Storage\...\Points\file.csv"; a longer last part stays whole. The shortened form is
+            // stored back into path.
             if (path.Length > 25 && path.Contains('\\'))
             {
                 string prefix = path.Substring(0, path.IndexOf('\\'));
-                while (path.Length > 18)
+                while (path.Length > 18 && path.Contains('\\'))
                     path = path.Substring(path.IndexOf('\\') + 1);
                 path = prefix + "\\...\\" + path;
             }
-            g.DrawString(path, new Font("Tahoma", 7, FontStyle.Bold), xbrush, 5, 32);
+            using (Font f = new Font("Tahoma", 7, FontStyle.Bold)) g.DrawString(path, f, xbrush, 5, 32);
             g.DrawRectangle(bpen, r + 100, 16, 150, 30);
             xbrush.Color = Color.FromArgb(75, 145, 195);
             g.FillRectangle(xbrush, r + 101, 16, 30, 28);
@@ -63,7 +64,9 @@ namespace Custom
             g.DrawLine(bpen, r + 229, 30, r + 240, 30);
             g.DrawLine(bpen, r + 235, 25, r + 235, 35);
             xbrush.Color = Color.Black;
-            g.DrawString(Value, new Font("Tahoma", 8, FontStyle.Regular), xbrush, r + 140, 20);
+            using (Font f = new Font("Tahoma", 8, FontStyle.Regular)) g.DrawString(Value, f, xbrush, r + 140, 20);
+            xbrush.Dispose();
+            bpen.Dispose();
         }
 
         protected override void OnGotFocus(EventArgs e)

@@ -61,6 +61,8 @@ namespace Custom
             for (int i = 0; i < 6; i++)
             {
                 widgets[i] = new PictureBox();
+                // A slot shows once add() fills it; until then it takes no taps.
+                widgets[i].Visible = false;
                 this.Controls.Add(widgets[i]);
                 widgets[i].Click += new EventHandler(Widget_Click);
                 widgets[i].MouseDown += new MouseEventHandler(widget_MouseDown);
@@ -116,7 +118,8 @@ namespace Custom
 
         private void Widget_Click(object sender, EventArgs e)
         {
-            WidgetClick(sender, e);
+            if (WidgetClick != null)
+                WidgetClick(sender, e);
         }
 
         private void WidgetList_KeyDown(object sender, KeyEventArgs e)
@@ -141,7 +144,8 @@ namespace Custom
             }
             else if (e.KeyCode == Keys.Enter)
             {
-                EnterDown(sender, e);
+                if (EnterDown != null)
+                    EnterDown(sender, e);
             }
         }
 
@@ -270,6 +274,7 @@ namespace Custom
             widgets[count].Name = "widget" + (char)(48 + count);
             widgets[count].SizeMode = PictureBoxSizeMode.StretchImage;
             widgets[count].Tag = count;
+            widgets[count].Visible = true;
             count++;
         }
 
@@ -300,7 +305,11 @@ namespace Custom
         public void addLabels(string text)
         {
             if (text.Contains('|'))
+            {
+                // Slots past the last label get none.
                 labels = Mtd.tokens(text, '|');
+                Array.Resize(ref labels, 6);
+            }
             else
             {
                 if (count < 6)

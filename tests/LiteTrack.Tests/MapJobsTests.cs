@@ -159,6 +159,14 @@ namespace LiteTrack.Tests
                 app.Tap(app.Map, 36, app.Map.Height - 36);
                 Assert.True(app.Map.PtsFlag);
                 app.Tap(app.Map, app.Map.Width - 40, app.Map.Height - 40);
+                // The picker reused after its last filter, for a plain name and fewer filters.
+                FileBrowser fb = Find<FileBrowser>(app.Reader);
+                app.Tap(app.Reader, 440, 70);
+                CustomMenu menu = fb.Controls.OfType<CustomMenu>().First();
+                app.Tap(menu, 10, menu.Height - 5);
+                fb.SaveDialog("MapJobs-plain.bmp", "bmp|jpg");
+                Assert.Equal("MapJobs-plain.bmp", App.Field<FileBrowser.FileBrowserInput>(fb, "tbf").FileName);
+                fb.SaveDialog(bmp, "bmp|jpg|gif|png");
                 // The save dialog's bar: the file name above, "save" in the second row.
                 app.Tap(app.Reader, 370, 110);
                 Assert.True(File.Exists(bmp));
