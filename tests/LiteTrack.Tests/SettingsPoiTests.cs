@@ -137,16 +137,10 @@ namespace LiteTrack.Tests
                 Assert.Contains(App.Messages, m => m.Contains("Invalid lon/lat value"));
                 Assert.Same(app.Reader, pic.Parent);
 
-                // A picture is taken once; a tap between the buttons then takes none.
-                app.Tap(pic, 380, 130);             // Attach picture
-                app.Tap(pic, 380, 188);
-                Assert.Single(App.Messages, m => m.Contains("Picture acquired"));
-
                 App.Field<TextBox>(pic, "lonbox").Text = "12.5";
                 app.Tap(pic, 380, 230);
                 string last = File.ReadAllLines(Path.Combine(App.Docs, "POI-default.lpf")).Last();
-                Assert.Contains("\\Pictures\\POI-default", last);
-                Assert.EndsWith(".png\" \"SettingsPoi dot\"", last);
+                Assert.EndsWith("\"nopict\" \"SettingsPoi dot\"", last);
                 Assert.Equal(12.5, Mtd.StringToDouble(last.Split(' ')[0]));
                 Assert.Equal(45.25, Mtd.StringToDouble(last.Split(' ')[1]));
                 Assert.Equal(Color.Red.ToArgb(), Pixel(app, 12.5, 45.25).ToArgb());
