@@ -87,6 +87,10 @@ namespace Custom
             b3p.MouseDown += new MouseEventHandler(button_MouseDown);
             b4p.MouseDown += new MouseEventHandler(button_MouseDown);
             b5p.MouseDown += new MouseEventHandler(button_MouseDown);
+
+            // Builds the background for the default size, so a bar painted before any resize
+            // has one.
+            OnResize(EventArgs.Empty);
         }
         #endregion
 
@@ -97,9 +101,9 @@ namespace Custom
         /// </summary>
         protected override void OnResize(EventArgs e)
         {
-            // A Bitmap cannot be created with zero width, so a collapsed bar keeps its old
-            // background.
-            if (this.Width <= 0) return;
+            // A Bitmap cannot be created with zero width or height, so a collapsed bar keeps its
+            // old background.
+            if (this.Width <= 0 || this.Height <= 0) return;
 
             // The old background is disposed before it is replaced so each resize does not leave a
             // bitmap behind.
@@ -128,8 +132,7 @@ namespace Custom
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            // Draws the bitmap built in OnResize, so the bar must have had a positive width before
-            // its first paint.
+            // Draws the bitmap built in OnResize, first from the constructor at the default size.
             e.Graphics.DrawImage(background, 0, 0);
         }
 

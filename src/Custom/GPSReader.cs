@@ -610,7 +610,10 @@ namespace Custom
             // are cleared. "Searching" is shown only if a valid signal was seen before.
             if (gps.Satellites == null)
             {   
+                // The count is cleared with Sats, so satellites that return with the same count
+                // fill Sats again.
                 Sats = null;
+                SatCount = 0;
 
                 if (GotValidSignal)
                     this.Invoke(messageHandler, new object[] { GPSStatus, " Searching" });
@@ -670,6 +673,9 @@ namespace Custom
 
         private void Start()
         {
+            // Removed first, so a second Start does not subscribe the handlers twice.
+            gps.GPSStateUpdated -= new EventHandler(gps_GPSStateUpdated);
+            gps.PositionUpdated -= new EventHandler(gps_PositionUpdated);
             gps.GPSStateUpdated += new EventHandler(gps_GPSStateUpdated);
             gps.PositionUpdated += new EventHandler(gps_PositionUpdated);
             gps.Start();
@@ -678,8 +684,7 @@ namespace Custom
         private void Stop()
         {
             // Removal with a fresh delegate works because delegates compare equal by target and
-            // method. Each Start adds one more pair of subscriptions and each Stop removes one
-            // pair, so two Starts in a row leave one pair attached after a single Stop.
+            // method. Start attaches at most one pair, so a single Stop detaches them all.
             gps.GPSStateUpdated -= new EventHandler(gps_GPSStateUpdated);
             gps.PositionUpdated -= new EventHandler(gps_PositionUpdated);
             gps.Stop();
@@ -1016,16 +1021,17 @@ namespace Custom
 
             if (File.Exists(path))
             {
+                StreamReader r = null;
                 try
                 {
-                    StreamReader r = new StreamReader(path);
+                    r = new StreamReader(path);
                     this.cfgGps = Convert.ToBoolean(r.ReadLine());
                     this.cfgMap = Convert.ToBoolean(r.ReadLine());
                     this.cfgLoc = r.ReadLine();
                     r.Close();
                     this.Gadget.wLocation = this.cfgLoc;
                 }
-                catch { }
+                catch { if (r != null) r.Close(); }
             }
 
             // With the default-map setting on, the saved map folder is ignored. Otherwise the

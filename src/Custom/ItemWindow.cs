@@ -125,7 +125,9 @@ namespace Custom
                 // whatever bitmap was last set.
                 Graphics G = Graphics.FromImage(this.Image);
                 G.Clear(Color.White);
-                G.DrawImage((Bitmap)resources.GetObject("ImaWeather"), 41, 25);
+                Bitmap weather = (Bitmap)resources.GetObject("ImaWeather");
+                G.DrawImage(weather, 41, 25);
+                weather.Dispose();
                 G.Dispose();
 
                 // 120000 ms is two minutes between redraws.

@@ -45,7 +45,9 @@ namespace Custom
 			g.DrawRectangle(pen, cx - 78, cy - 160, 1, 1);
 			g.DrawRectangle(pen, cx + 120, cy + 90, 1, 1);
 			g.DrawRectangle(pen, cx - 185, cy + 180, 1, 1);
-			g.DrawImage(((Image)(resources.GetObject("ImaEarth"))), (w / 2 - 31), (h / 2 - 31));
+			Image earth = (Image)resources.GetObject("ImaEarth");
+			g.DrawImage(earth, (w / 2 - 31), (h / 2 - 31));
+			earth.Dispose();
 
 			pen.Color = Color.MidnightBlue;
 			pen.Width = 3;
@@ -64,24 +66,33 @@ namespace Custom
 			// Dessin d'une aiguille de Boussole
 			pen.Color = Color.Yellow;
 			g.DrawLine(pen, cx, cy - 5, cx - 15, cy - 50);
-			g.DrawString("N", new Font("", 9, FontStyle.Bold), new SolidBrush(Color.Yellow), cx - 18 - 14, cy - 30 - 50);
+			Font font = new Font("", 9, FontStyle.Bold);
+			SolidBrush brush = new SolidBrush(Color.Yellow);
+			g.DrawString("N", font, brush, cx - 18 - 14, cy - 30 - 50);
+			font.Dispose();
 
 			// Affichage du titre "Azimuth"
-			g.DrawString("Azimuth", new Font("", 7, FontStyle.Bold), new SolidBrush(Color.White), this.Width - 84, 0);
+			font = new Font("", 7, FontStyle.Bold);
+			brush.Color = Color.White;
+			g.DrawString("Azimuth", font, brush, this.Width - 84, 0);
 
 			// Affichage du symbole GPS
 			g.DrawImage(satPict, 0, 0);
 
 			// A null array shows a count of 0 and draws no satellites. An empty array gives the
 			// same picture.
+			Font count = new Font("", 18, FontStyle.Bold);
+			brush.Color = Color.DarkOrange;
 			if (Sats == null)
 			{
-				g.DrawString("0", new Font("", 18, FontStyle.Bold), new SolidBrush(Color.DarkOrange), 64.0F, 4.0F); 
+				g.DrawString("0", count, brush, 64.0F, 4.0F); 
+				count.Dispose(); font.Dispose(); brush.Dispose(); pen.Dispose();
 				return;
 			}
 			
 			int SatCount = Sats.Length;
-			g.DrawString(SatCount.ToString(), new Font("", 18, FontStyle.Bold), new SolidBrush(Color.DarkOrange), 64.0F, 4.0F);
+			g.DrawString(SatCount.ToString(), count, brush, 64.0F, 4.0F);
+			count.Dispose();
 			
 			for (int i = 0; i < SatCount; i++)
 			{
@@ -102,13 +113,16 @@ namespace Custom
 
 				// The circle is 26 pixels wide, so subtracting 13 centres it on the satellite's
 				// point.
-				g.FillEllipse(new SolidBrush(brushColor), cx + (int)x - 13, cy - (int)y - 13, 26, 26);
+				brush.Color = brushColor;
+				g.FillEllipse(brush, cx + (int)x - 13, cy - (int)y - 13, 26, 26);
 				string TheId = Sats[i].Id.ToString();
 				// Pour parer au bug de SizetoFit
 				if (TheId.Length == 1) TheId = ' ' + TheId;
-				g.DrawString(TheId, new Font("", 7, FontStyle.Bold), new SolidBrush(Color.White), (float)(cx + (int)x - 12), (float)(cy - (int)y - 12));
+				brush.Color = Color.White;
+				g.DrawString(TheId, font, brush, (float)(cx + (int)x - 12), (float)(cy - (int)y - 12));
 				g.DrawEllipse(pen, cx + (int)x - 13, cy - (int)y - 13, 26, 26);
 			}
+			font.Dispose(); brush.Dispose(); pen.Dispose();
 		}
 
 		protected override void OnEnabledChanged(EventArgs e)

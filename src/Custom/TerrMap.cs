@@ -225,7 +225,9 @@ namespace Custom
                 // Redraws the clean map first so only the current selection rectangle is shown.
                 ShowPosition();
                 Graphics g = Graphics.FromImage(Clip);
-                g.DrawRectangle(new Pen(Color.Black, 3), mX, mY, e.X - mX, e.Y - mY);
+                Pen pen = new Pen(Color.Black, 3);
+                g.DrawRectangle(pen, mX, mY, e.X - mX, e.Y - mY);
+                pen.Dispose();
                 g.Dispose();
                 this.Refresh();
 
@@ -690,7 +692,7 @@ namespace Custom
                     index++;
                     prev_tile = tile;
                 }
-                if(b != null) b.Save(recycleName + tilename, ImageFormat.Png);
+                if(b != null) { b.Save(recycleName + tilename, ImageFormat.Png); b.Dispose(); }
             }
             sr.Close();
             pen.Dispose();
@@ -1191,7 +1193,9 @@ namespace Custom
                 brush.Color = Color.OrangeRed;
                 g.FillEllipse(brush, 10, 10, 80, 80);
                 brush.Color = Color.White;
-                g.DrawString("Rec", new Font("", 12, FontStyle.Regular), brush, 25, 30);
+                Font rec = new Font("", 12, FontStyle.Regular);
+                g.DrawString("Rec", rec, brush, 25, 30);
+                rec.Dispose();
             }
             // Restores the red default that track dots and POI flags rely on.
             brush.Color = Color.Red;
@@ -1248,9 +1252,11 @@ namespace Custom
             iniLon = (int)(Lon*(0.1/gap));
             if(Bmp != null) Bmp.Dispose();
             Bmp = new Bitmap(bmpWidth, bmpHeight);
-            bmpX = bmpSX = (bmpWidth  / 2);
-            bmpY = bmpSY = (bmpHeight / 2);
-            Graphics.FromImage(Bmp).Clear(Color.White);
+            bmpX = bmpSX = bmpCX = (bmpWidth  / 2);
+            bmpY = bmpSY = bmpCY = (bmpHeight / 2);
+            Graphics g = Graphics.FromImage(Bmp);
+            g.Clear(Color.White);
+            g.Dispose();
 
             buffer.Add(Lat);
             buffer.Add(Lon);
@@ -1283,7 +1289,8 @@ namespace Custom
             }
             g.Dispose();
 
-            if(buffer.Count == autosave) SaveTrackStep();
+            // The buffer holds three entries a point, so 50 points are written at 150 entries.
+            if(buffer.Count == autosave*3) SaveTrackStep();
             
             int lat = (int)(Lat*(0.1/gap));
             int lon = (int)(Lon*(0.1/gap));
@@ -1292,7 +1299,11 @@ namespace Custom
             bmpX = bmpSX + (lon - iniLon);
             bmpY = bmpSY - (lat - iniLat);
             bmpHandler();
-            Graphics.FromImage(Bmp).FillEllipse(new SolidBrush(Color.Black), bmpX-1, bmpY-1, 3, 3);
+            g = Graphics.FromImage(Bmp);
+            SolidBrush dot = new SolidBrush(Color.Black);
+            g.FillEllipse(dot, bmpX-1, bmpY-1, 3, 3);
+            dot.Dispose();
+            g.Dispose();
         }
 
         public void StopTracking()
@@ -1405,6 +1416,7 @@ namespace Custom
             else        hv = "\nHDOP\nVDOP";
             g.DrawString("Latitude\nLongitude\nAltitude\nHeading\nSpeed\nDOP"+hv+"\nSatellites\nGMT", flabel, brush, 20, 10);
 
+            flabel.Dispose();
             flabel = new Font("", 13, FontStyle.Bold | FontStyle.Italic);
             brush.Color = Color.Black;
             if(ValidUpdate)
@@ -1457,23 +1469,28 @@ namespace Custom
             if(Image == null) return;
             Graphics g = Graphics.FromImage(Clip);
             int cX = Width/2, cY = Height/2;
-            g.FillPolygon(new SolidBrush(Color.White),
+            SolidBrush b = new SolidBrush(Color.White);
+            Pen pen = new Pen(Color.Black, 4);
+            g.FillPolygon(b,
                             new Point[]{new Point(cX-28, cY+44), new Point(cX+28, cY+44), new Point(cX+28, cY+13),
                                         new Point(cX+9,  cY+3),  new Point(cX+9,  cY-3),  new Point(cX+28, cY-13),
                                         new Point(cX+28, cY-44), new Point(cX-28, cY-44), new Point(cX-28, cY-13),
                                         new Point(cX-9,  cY-3),  new Point(cX-9,  cY+3),  new Point(cX-28, cY+13)});
-            g.DrawPolygon(new Pen(Color.Black, 4),
+            g.DrawPolygon(pen,
                             new Point[]{new Point(cX-24, cY+40), new Point(cX+24, cY+40), new Point(cX+24, cY+15),
                                         new Point(cX+5,  cY+5),  new Point(cX+5,  cY-5),  new Point(cX+24, cY-15),
                                         new Point(cX+24, cY-40), new Point(cX-24, cY-40), new Point(cX-24, cY-15),
                                         new Point(cX-5,  cY-5),  new Point(cX-5,  cY+5),  new Point(cX-24, cY+15)});
-            g.FillPolygon(new SolidBrush(Color.Black),
+            b.Color = Color.Black;
+            g.FillPolygon(b,
                             new Point[]{new Point(cX-20, cY-25), new Point(cX+20, cY-25), new Point(cX+20, cY-18), 
                                         new Point(cX+1,  cY-8),  new Point(cX-1,  cY-8),  new Point(cX-20, cY-18)});
-            g.FillPolygon(new SolidBrush(Color.Black),
+            g.FillPolygon(b,
                             new Point[]{new Point(cX-20, cY+26), new Point(cX+20, cY+26), new Point(cX+20, cY+24), 
                                         new Point(cX+1,  cY+16), new Point(cX-1,  cY+16), new Point(cX-20, cY+24)});
-            g.FillRectangle(new SolidBrush(Color.Black), cX-20, cY+26, 40, 10);
+            g.FillRectangle(b, cX-20, cY+26, 40, 10);
+            b.Dispose();
+            pen.Dispose();
             Refresh();
             g.Dispose();
         }
@@ -1551,14 +1568,14 @@ namespace Custom
                 bmpSX += bmpAdd;
                 bmpX += bmpAdd;
             }
-            if(bmpX >= w-120)
+            else if(bmpX >= w-120)
             {
                 Bmp = new Bitmap(w+bmpAdd, h);
                 g = Graphics.FromImage(Bmp);
                 g.Clear(Color.White);
                 g.DrawImage(tmp, 0, 0);
             }
-            if(bmpY < 120)
+            else if(bmpY < 120)
             {
                 Bmp = new Bitmap(w, h+bmpAdd);
                 g = Graphics.FromImage(Bmp);
@@ -1568,7 +1585,7 @@ namespace Custom
                 bmpSY += bmpAdd;
                 bmpY += bmpAdd;
             }
-            if(bmpY >= h-120)
+            else if(bmpY >= h-120)
             {
                 Bmp = new Bitmap(w, h+bmpAdd);
                 g = Graphics.FromImage(Bmp);
@@ -1577,6 +1594,9 @@ namespace Custom
             }
             g.Dispose();
             tmp.Dispose();
+            // One edge grows per call, from the bitmap the last call made, until the point is
+            // inside the margin.
+            bmpHandler();
         }
 
         private void SaveTrackBitmap()

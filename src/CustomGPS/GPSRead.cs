@@ -40,7 +40,8 @@ namespace CustomGPS
             this.GPSDevice = gpsdevicestate.FriendlyName;
             this.GPSDeviceState = gpsdevicestate.DeviceState.ToString();
             this.GPSServiceState = gpsdevicestate.ServiceState.ToString();
-            GPSStateUpdated((object)sender, args);
+            if (GPSStateUpdated != null)
+                GPSStateUpdated((object)sender, args);
 
         }
 
@@ -77,7 +78,8 @@ namespace CustomGPS
             // the clear above.
             if ((gpsposition.SatellitesInViewCountValid))
                 this.Satellites = gpsposition.GetSatellitesInView();  
-            PositionUpdated((object)sender, args);
+            if (PositionUpdated != null)
+                PositionUpdated((object)sender, args);
 
         }
 
