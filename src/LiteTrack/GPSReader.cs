@@ -76,8 +76,10 @@ namespace LiteTrack
 		**********************************/
 		private void gps_DeviceStateChanged(object sender, DeviceStateChangedEventArgs args)
 		{
-			// Events arriving after Stop or while sleeping are dropped.
-			if(gpsStop) return;
+			// Events arriving after Stop or while sleeping are dropped. The handler is read once,
+			// as Stop on the UI thread may null it before the Invoke below.
+			EventHandler update = gpsUpdateHandler;
+			if(gpsStop || update == null) return;
 			
 			if(args.DeviceState == null)
 			{
@@ -89,12 +91,13 @@ namespace LiteTrack
 			}
 
 			// ProcessData touches controls, so it is marshalled onto the UI thread.
-			Invoke(gpsUpdateHandler);
+			Invoke(update);
 		}
 
 		private void gps_LocationChanged(object sender, LocationChangedEventArgs args)
 		{
-			if(gpsStop) return;
+			EventHandler update = gpsUpdateHandler;
+			if(gpsStop || update == null) return;
 				
 			// Cleared on every event, so any field not valid in this report reads NODATA instead
 			// of a stale value.
@@ -140,7 +143,7 @@ namespace LiteTrack
 				}
 			}
 			
-			Invoke(gpsUpdateHandler);
+			Invoke(update);
 		}
 		
 		private void ClearData()
@@ -177,8 +180,9 @@ namespace LiteTrack
 		
 		public void Start()
 		{
-			// Start does nothing if already open, so handlers are never subscribed twice.
-			if(gps.Opened) return;
+			// Start does nothing while the GPS is on, open or sleeping (closed with its handlers
+			// and keep-alive handle kept), so handlers are never subscribed twice.
+			if(gpsUpdateHandler != null) return;
 				
 			gpsStop = false;
 			gps.Open();
@@ -1166,7 +1170,12 @@ namespace LiteTrack
 			if(PoiPic.Index == 0) MessageBox.Show("Picture acquired!");
 			if(PoiPic.Index == 1) TrnMap.LoadAndSaveSinglePOI(PoiPic.poi);
 			if(PoiPic.Index == 3) TrnMap.DeletePOI(PoiPic.poi);
-			if(PoiPic.Index >= 1) ClearPOIPic();
+			if(PoiPic.Index >= 1)
+			{
+				ClearPOIPic();
+				// Closing the POI picture returns to the navigator.
+				NavigatorPanel();
+			}
 		}
 		
 		private void ClearPOIPic()
@@ -1177,8 +1186,6 @@ namespace LiteTrack
 			PoiPic.ItemSelected -= new EventHandler(PoiPic_ItemSelected);
 			PoiPic.Dispose();
 			sip.Enabled = false;
-			// Closing a POI picture always returns to the navigator.
-			NavigatorPanel();
 		}
 
 		private void Setup()

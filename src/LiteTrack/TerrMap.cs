@@ -1242,7 +1242,10 @@ namespace LiteTrack
             // to the file.
             if (buffer.Count == autosave * 3) SaveTrackStep();
 
-            if (BmpMax) return;
+            if (BmpMax) {
+                pb.Dispose();
+                return;
+            }
             int lat = (int)(GpsData.Lat * (0.1 / gap));
             int lon = (int)(GpsData.Lon * (0.1 / gap));
             // Pixel offsets are taken from the first point. The Y offset is subtracted because
@@ -1251,7 +1254,9 @@ namespace LiteTrack
             bmpY = bmpSY - (lat - iniLat);
             bmpHandler();
             pb.Color = Color.Black;
-            Graphics.FromImage(Bmp).FillEllipse(pb, bmpX - 1, bmpY - 1, 3, 3);
+            g = Graphics.FromImage(Bmp);
+            g.FillEllipse(pb, bmpX - 1, bmpY - 1, 3, 3);
+            g.Dispose();
             pb.Dispose();
         }
 
@@ -1398,7 +1403,7 @@ namespace LiteTrack
             StreamReader sr = new StreamReader(trackfile);
             sr.ReadLine(); sr.ReadLine();
             start = sr.ReadLine();
-            start = start.Substring(24);
+            start = start.Substring(23);
             // When the stats are not wanted, the 7 stat lines are skipped so the reader stops at
             // the first body line.
             if (!stat) {
@@ -2161,6 +2166,14 @@ namespace LiteTrack
                 g.DrawImage(tmpImg, 0, 0);
             }
             
+            // A point near a corner grows the picture both ways: the growth below then starts
+            // from the picture made above, at its new width, so neither growth is lost.
+            if (g != null && (bmpY < bmpAdd || bmpY >= h - bmpAdd)) {
+                g.Dispose();
+                tmpImg.Dispose();
+                tmpImg = Bmp;
+                w = Bmp.Width;
+            }
             if (bmpY < bmpAdd) {
                 try {
                     Bmp = new Bitmap(w, h + bmpAdd);

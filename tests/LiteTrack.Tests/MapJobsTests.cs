@@ -149,11 +149,22 @@ namespace LiteTrack.Tests
             string file = Track("MapJobs-view.ltf");
             string bmp = Path.ChangeExtension(file, ".bmp");
             File.Delete(bmp);
+            File.WriteAllLines(Path.Combine(App.Docs, "MapJobs-view.lpf"), new[] { "10 10 \"\" \"Flag\"" });
+            string corner = Path.Combine(App.Docs, "MapJobs-corner.ltf");
+            File.WriteAllLines(corner, File.ReadLines(file).Take(10).Concat(new[] { "41.9 12.5 0", "41.913 12.487 315" }));
             using (App app = new App())
             {
+                // Opened while a POI is shown, the viewer still gets its own bar.
+                app.Menu(1, 3);
+                Pick(app, "MapJobs-view.lpf");
+                Point flag = OnWorld(10, 10);
+                app.Tap(app.Map, flag.X - App.Field<int>(app.Map, "mapCX") + app.Map.Width / 2,
+                    flag.Y - App.Field<int>(app.Map, "mapCY") + app.Map.Height / 2 - 10);
+                Assert.Same(app.Reader, app.Reader.PoiPic.Parent);
                 app.Menu(2, 3);
                 Assert.True(app.Map.BmpFlag);
                 app.Bar(0);
+                Assert.NotNull(Find<FileBrowser>(app.Reader));
                 Pick(app, "MapJobs-view.ltf");
                 Assert.EndsWith("MapJobs-view.ltf", App.Field<string>(app.Map, "ltfBmp"));
                 app.Tap(app.Map, 36, app.Map.Height - 36);
@@ -172,6 +183,14 @@ namespace LiteTrack.Tests
                 Assert.True(File.Exists(bmp));
                 // Read through a stream: libgdiplus opens no '\' paths itself.
                 using (Stream f = File.OpenRead(bmp)) using (Bitmap b = new Bitmap(f)) Assert.True(b.Width >= 480);
+
+                // A point near the north-west corner grows the picture both ways; the first point's
+                // dot stays at the start.
+                app.Bar(0);
+                Pick(app, "MapJobs-corner.ltf");
+                Bitmap pic = App.Field<Bitmap>(app.Map, "Bmp");
+                Assert.Equal(new Size(600, 600), pic.Size);
+                Assert.Equal(Color.Teal.ToArgb(), pic.GetPixel(App.Field<int>(app.Map, "bmpSX"), App.Field<int>(app.Map, "bmpSY")).ToArgb());
             }
         }
 

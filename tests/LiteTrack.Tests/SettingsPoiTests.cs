@@ -76,6 +76,10 @@ namespace LiteTrack.Tests
             using (App app = new App("default", "", "", "10000", "True", "False", "False"))
             {
                 Assert.True(app.WaitFor(() => app.Status == "Sleeping", 20000));
+                // GPS Start while asleep leaves the receiver's handlers subscribed once.
+                app.Menu(0, 0);
+                CustomGPS.Gps gps = App.Field<CustomGPS.Gps>(app.Reader, "gps");
+                Assert.Single(App.Field<CustomGPS.LocationChangedEventHandler>(gps, "LocationChanged").GetInvocationList());
                 Assert.True(app.WaitFor(() => app.Status != "Sleeping", 25000));
                 Assert.True(app.WaitFor(() => app.Status == "Sleeping", 20000));
             }
