@@ -1,9 +1,12 @@
 /* Stand-in for coredll, the phone's system library: the functions that GadgetBox, MessagePanel and
  * Mtd's phone calls p/invoke. Memory comes from the system (sysinfo), thread times from the calling
- * thread's CPU use; the battery is a mains-powered one, full. Power, keyboard and window calls give
- * plain answers; the keyboard rectangle is kept between SipGetInfo and SipSetInfo. */
+ * thread's CPU use; the battery is a mains-powered one, full (BATTERY_TEMP, in tenths of a
+ * degree, and BATTERY_CURRENT, in mA, below 0 when draining, change what it reports). Power,
+ * keyboard and window calls give plain answers; the keyboard rectangle is kept between SipGetInfo
+ * and SipSetInfo. */
 #define _GNU_SOURCE
 #include <stdint.h>
+#include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
 #include <sys/sysinfo.h>
@@ -54,7 +57,8 @@ DWORD GetSystemPowerStatusEx2(SYSTEM_POWER_STATUS_EX2 *s, DWORD len, BOOL update
     s->BackupBatteryLifePercent = 100;
     s->BackupBatteryLifeTime = s->BackupBatteryFullLifeTime = 0xFFFFFFFF;
     s->BatteryVoltage = 4150;            /* mV */
-    s->BatteryTemperature = 250;         /* tenths of a degree */
+    s->BatteryTemperature = getenv("BATTERY_TEMP") ? (DWORD)atoi(getenv("BATTERY_TEMP")) : 250;
+    if (getenv("BATTERY_CURRENT")) s->BatteryCurrent = (DWORD)atoi(getenv("BATTERY_CURRENT"));
     s->BackupBatteryVoltage = 3000;
     s->BatteryChemistry = 4;             /* Li-ion */
     return sizeof(*s);

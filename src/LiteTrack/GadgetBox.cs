@@ -121,7 +121,7 @@ public class GadgetBox : PictureBox
       e.Graphics.FillPolygon(brush, new Point[] { new Point(10, 32), new Point(40, 2), new Point(40, 8), new Point(200, 8), new Point(200, 2),
                                                   new Point(230, 30), new Point(200, 62), new Point(200, 56), new Point(40, 56), new Point(40, 62) });
       brush.Color = Color.White;
-      e.Graphics.DrawString("back    next", new Font("Tahoma", 10, FontStyle.Bold), brush, 41, 13);
+      using (Font f = new Font("Tahoma", 10, FontStyle.Bold)) e.Graphics.DrawString("back    next", f, brush, 41, 13);
       pen.Color = Color.LightGray;
       e.Graphics.DrawLine(pen, 120, 5, 120, 55);
       pen.Color = Color.Black;
@@ -269,7 +269,7 @@ public class GadgetBox : PictureBox
           // Draws in place onto whichever bitmap was last loaded instead of loading a new one.
           g = Graphics.FromImage(this.Image);
           g.Clear(Color.White);
-          g.DrawImage((Bitmap)resources.GetObject("ImaWeather"), 41, 25);
+          using (Bitmap weather = (Bitmap)resources.GetObject("ImaWeather")) g.DrawImage(weather, 41, 25);
           g.Dispose();
           StopIdle();
           // The forecast repaints every 2 minutes.
@@ -282,6 +282,9 @@ public class GadgetBox : PictureBox
             g = Graphics.FromImage(this.Image);
             g.Clear(Color.Lavender);
             g.Dispose();
+            // Opened again on this page, as when the map page is shown again, the running thread
+            // ends first.
+            StopIdle();
 
             // Zeroed so the CPU panel shows N/A until the new thread has taken two samples.
             NewResult = 0;
@@ -317,7 +320,8 @@ public class GadgetBox : PictureBox
   {
     if (GetSystemPowerStatusEx2(SystemPowerStatusEx2, (UInt32)Marshal.SizeOf(SystemPowerStatusEx2), true) == 0) return;
     Graphics gr = g;
-    gr.DrawPolygon(new Pen(Color.FromArgb(80, 80, 80), 4), new Point[] { new Point(15, 225), new Point(15, 135), 
+    using (Pen outline = new Pen(Color.FromArgb(80, 80, 80), 4))
+      gr.DrawPolygon(outline, new Point[] { new Point(15, 225), new Point(15, 135), 
                                   new Point(25, 135), new Point(25, 125), new Point(45, 125), 
                                   new Point(45, 135), new Point(55, 135), new Point(55, 225) });
     brush.Color = Color.DarkCyan;
@@ -329,12 +333,12 @@ public class GadgetBox : PictureBox
 
     brush.Color = Color.FromArgb(60, 60, 60);
 
-    // A decimal point is inserted into the raw numbers. Voltage 4123 shows as 4.123V and
-    // temperature 254 as 25.4°C.
+    // The current is signed, below 0 while the battery drains. Voltage comes in mV and temperature
+    // in tenths of a degree: 4123 shows as 4.123V, 254 as 25.4°C and 5 as 0.5°C.
     g.DrawString(SystemPowerStatusEx2.BatteryLifePercent.ToString() + "%\n" +
-                 SystemPowerStatusEx2.BatteryCurrent.ToString() + "mA\n" +
+                 ((int)SystemPowerStatusEx2.BatteryCurrent).ToString() + "mA\n" +
                  SystemPowerStatusEx2.BatteryVoltage.ToString().Insert(1, ".") + "V\n" +
-                 SystemPowerStatusEx2.BatteryTemperature.ToString().Insert(2, ".") + "°C", font, brush, 150, 130);
+                 SystemPowerStatusEx2.BatteryTemperature / 10 + "." + SystemPowerStatusEx2.BatteryTemperature % 10 + "°C", font, brush, 150, 130);
   }
 
   private void GetMemStatus(Graphics g)

@@ -77,7 +77,7 @@ namespace LiteTrack
 			g.DrawRectangle(pen, cx-78, cy-160, 1, 1);
 			g.DrawRectangle(pen, cx+120, cy+90, 1, 1);
 
-			g.DrawImage((Image)resources.GetObject("ImaEarth"), cx-31, cy-31);
+			using (Image earth = (Image)resources.GetObject("ImaEarth")) g.DrawImage(earth, cx-31, cy-31);
 			pen.Color = Color.MidnightBlue;
 			pen.Width = 3;
 			g.DrawEllipse(pen, cx - 50, cy - 50, 100, 100);
@@ -90,10 +90,11 @@ namespace LiteTrack
 			pen.Color = Color.Yellow;
 			g.DrawLine(pen, cx, cy - 5, cx - 15, cy - 50);
 
-			g.DrawString("N", new Font("Tahoma", 9, FontStyle.Bold), new SolidBrush(Color.Yellow), cx - 32, cy - 80);
-			g.DrawString("Azimuth", new Font("Tahoma", 7, FontStyle.Bold), new SolidBrush(Color.White), cx * 2 - 94, 0);
+			using (Font f = new Font("Tahoma", 9, FontStyle.Bold)) g.DrawString("N", f, Brushes.Yellow, cx - 32, cy - 80);
+			using (Font f = new Font("Tahoma", 7, FontStyle.Bold)) g.DrawString("Azimuth", f, Brushes.White, cx * 2 - 94, 0);
 			g.DrawImage(SatPict, 0, 0);
 			pen.Color = Color.Gold;
+			pen.Dispose();
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
@@ -108,13 +109,13 @@ namespace LiteTrack
 			if (Sats == null)
 			{
 				// With no satellites the count shows 0 and Locs stays null, so taps are ignored.
-				g.DrawString("0", new Font("Tahoma", 18, FontStyle.Bold), new SolidBrush(Color.DarkOrange), 64, 4);
+				using (Font f = new Font("Tahoma", 18, FontStyle.Bold)) g.DrawString("0", f, Brushes.DarkOrange, 64, 4);
 				return;
 			}
 			else
 			{
 				SatsLength = Sats.Length;
-				g.DrawString(SatsLength.ToString(), new Font("Tahoma", 18, FontStyle.Bold), new SolidBrush(Color.DarkOrange), 64, 4);
+				using (Font f = new Font("Tahoma", 18, FontStyle.Bold)) g.DrawString(SatsLength.ToString(), f, Brushes.DarkOrange, 64, 4);
 			}
 			Locs = new Rectangle[SatsLength];
 			for (int i = 0; i < SatsLength; i++)
@@ -138,12 +139,12 @@ namespace LiteTrack
 				else if (Strength < 30) c = Color.Green;
 
 				Locs[i] = new Rectangle(cx + (int)x - 13, cy - (int)y - 13, 26, 26);
-				g.FillEllipse(new SolidBrush(c), Locs[i].X, Locs[i].Y, 26, 26);
+				using (SolidBrush b = new SolidBrush(c)) g.FillEllipse(b, Locs[i].X, Locs[i].Y, 26, 26);
 				SatId = Sats[i].Id.ToString();
 				// Pads one-digit IDs to sit nearer the middle of the 26-pixel disc.
 				if (SatId.Length == 1) SatId = ' ' + SatId;
-				g.DrawString(SatId, new Font("Tahoma", 7, FontStyle.Bold), new SolidBrush(Color.White),Locs[i].X +1, Locs[i].Y +1);
-				g.DrawEllipse(new Pen(Color.White), Locs[i].X, Locs[i].Y, 26, 26);
+				using (Font f = new Font("Tahoma", 7, FontStyle.Bold)) g.DrawString(SatId, f, Brushes.White, Locs[i].X +1, Locs[i].Y +1);
+				g.DrawEllipse(Pens.White, Locs[i].X, Locs[i].Y, 26, 26);
 			}
 		}
 
@@ -222,11 +223,11 @@ namespace LiteTrack
 
 		public void Update(Satellite[] satellites, string devname)
 		{
-			// Redraws only when the satellite count changes or either array is null; a new array
-			// of the same length returns here, leaving the chart, Locs and l4 unchanged.
+			// Returns here only when given the array already shown; a new array, even of the same
+			// length, redraws the chart and renews Locs and l4.
 			if (satellites != null && 
 				Sats != null && 
-				satellites.Length == Sats.Length) return;
+				satellites == Sats) return;
 
 			Sats = satellites;
 			// Clears the hit boxes so a tap before the repaint cannot hit an older layout; OnPaint

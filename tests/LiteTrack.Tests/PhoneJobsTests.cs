@@ -48,12 +48,19 @@ namespace LiteTrack.Tests
         [Fact]
         public void SatelliteChartShowsTheSatellitesAndATapShowsOne()
         {
-            using (App app = App.Receiving(App.Sample))
+            // The sample walk with satellite 5's signal changing from fix to fix; the count stays 9.
+            string nmea = Path.GetTempFileName();
+            int n = 0;
+            File.WriteAllLines(nmea, File.ReadLines(App.Sample)
+                .Select(l => l.StartsWith("$GPGSV,3,1,09") && n++ % 2 == 1 ? l.Replace("048,44", "048,12") : l));
+            using (App app = App.Receiving(nmea))
             {
                 app.Menu(0, 2);
                 SatsMap chart = App.Field<SatsMap>(app.Reader, "SatMap");
                 Assert.True(chart.Visible);
                 Assert.True(app.WaitFor(() => App.Field<Satellite[]>(chart, "Sats").Length == 9, 3000));
+                int signal = App.Field<Satellite[]>(chart, "Sats")[0].SignalStrength;
+                Assert.True(app.WaitFor(() => App.Field<Satellite[]>(chart, "Sats")[0].SignalStrength != signal, 3000));
                 app.Pump(200);
                 Rectangle[] locs = App.Field<Rectangle[]>(chart, "Locs");
                 Satellite s = App.Field<Satellite[]>(chart, "Sats")[0];
@@ -61,6 +68,7 @@ namespace LiteTrack.Tests
                 Assert.Equal("SatID: " + s.Id + "\nAzimuth: " + s.Azimuth + "\nElevation: " + s.Elevation + "\nSignal: " + s.SignalStrength,
                     App.Field<Custom.CustomLabel>(chart, "l2").Text.Substring(0, App.Field<Custom.CustomLabel>(chart, "l2").Text.IndexOf(" (")));
             }
+            File.Delete(nmea);
         }
 
         [Fact]
@@ -138,6 +146,11 @@ namespace LiteTrack.Tests
                 app.Drag(gadget, new Point(40, 120), new Point(200, 120));
                 Assert.Equal(3, gadget.iIndex);
                 Assert.True(app.WaitFor(() => App.Field<ulong>(gadget, "OldResult") != 0, 5000));
+                // Phone key 2 shows the map page again and reopens the gadget on this page.
+                System.Threading.Thread idle = App.Field<System.Threading.Thread>(gadget, "ThIdle");
+                app.Key((Keys)194);
+                Assert.True(app.WaitFor(() => !idle.IsAlive, 2000));
+                Assert.True(app.WaitFor(() => App.Field<ulong>(gadget, "OldResult") != 0, 5000));
                 // The memory panel stays between the paints that redraw it.
                 using (Bitmap shot = new Bitmap(1, 1))
                 using (Graphics g = Graphics.FromImage(shot))
@@ -151,6 +164,33 @@ namespace LiteTrack.Tests
                 Assert.Equal(100, pow.BatteryLifePercent);
                 Assert.InRange(pow.BatteryVoltage, 1000u, 9999u);
                 Assert.InRange(pow.BatteryTemperature, 100u, 999u);
+                // A battery at 0.5°C draining 150 mA: the values column reads so.
+                Environment.SetEnvironmentVariable("BATTERY_TEMP", "5");
+                Environment.SetEnvironmentVariable("BATTERY_CURRENT", "-150");
+                Assert.True(app.WaitFor(() => pow.BatteryTemperature == 5, 8000));
+                app.Pump(300);
+                using (Bitmap shot = new Bitmap(85, 50))
+                using (Bitmap want = new Bitmap(85, 50))
+                using (Graphics g = Graphics.FromImage(shot))
+                using (Graphics w = Graphics.FromImage(want))
+                using (Font f = new Font("Tahoma", 7, FontStyle.Bold))
+                using (Brush b = new SolidBrush(Color.FromArgb(60, 60, 60)))
+                {
+                    g.CopyFromScreen(gadget.PointToScreen(new Point(150, 130)), Point.Empty, shot.Size);
+                    w.Clear(Color.Lavender);
+                    w.DrawString("100%\n-150mA\n4.150V\n0.5°C", f, b, 0, 0);
+                    int dark = 0, differ = 0;
+                    for (int y = 0; y < want.Height; y++)
+                        for (int x = 0; x < want.Width; x++)
+                            if (want.GetPixel(x, y).GetBrightness() < 0.4f)
+                            {
+                                dark++;
+                                if (shot.GetPixel(x, y).GetBrightness() >= 0.6f) differ++;
+                            }
+                    Assert.InRange(differ, 0, dark / 10);
+                }
+                Environment.SetEnvironmentVariable("BATTERY_TEMP", null);
+                Environment.SetEnvironmentVariable("BATTERY_CURRENT", null);
                 app.Tap(gadget, 120, 120);
                 Assert.False(gadget.Visible);
             }
