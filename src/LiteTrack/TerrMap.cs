@@ -1192,7 +1192,7 @@ namespace LiteTrack
             Bmp = new Bitmap(bmpWidth, bmpHeight);
             bmpSX = bmpX = bmpWidth / 2;
             bmpSY = bmpY = bmpHeight / 2;
-            Graphics.FromImage(Bmp).Clear(Color.White);
+            using (Graphics gb = Graphics.FromImage(Bmp)) gb.Clear(Color.White);
 
             // The start point is buffered at once, so the file always begins where recording
             // began.
@@ -1881,6 +1881,7 @@ namespace LiteTrack
             g.DrawString(s, info, b, 20, 10);
 
             b.Color = Color.Black;
+            info.Dispose();
             info = new Font("Tahoma", 13f, FontStyle.Bold | FontStyle.Italic);
             string sep = (w <= 480) ? "\n" : "  ";
             if (ValidUpdate) {
