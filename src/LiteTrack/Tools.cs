@@ -216,51 +216,52 @@ namespace LiteTrack
             string pathLTF = ltf.Substring(0, ltf.LastIndexOf("."));
             string nameLTF = pathLTF.Substring(pathLTF.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
 
-            // Create GPX file; both files are closed even when reading or writing throws.
-            using (var text = new StreamReader(ltf))
-            using (StreamWriter gpx = new StreamWriter(pathLTF + ".gpx", false))
+            // The files are closed by using as well, should reading or writing throw.
+            using var text = new StreamReader(ltf);
+            // The first line of the LTF is skipped, and the next nine lines are joined with "; "
+            // into the track description.
+            text.ReadLine();
+
+            // Create GPX file
+            using StreamWriter gpx = new StreamWriter(pathLTF + ".gpx", false);
+            gpx.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?>");
+            gpx.WriteLine("<gpx xmlns=\"http://www.topografix.com/GPX/1/1\" creator=\"LiteTrack\" version=\"1.1\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.topografix.com/GPX/1/1 http://www.topografix.com/GPX/1/1/gpx.xsd\">");
+            gpx.WriteLine("<trk>");
+            // Name and description are escaped, as a map's name may hold '&' or '<'.
+            gpx.WriteLine("<name>" + SecurityElement.Escape(nameLTF) + "</name>");
+            gpx.WriteLine("<desc>" + SecurityElement.Escape(text.ReadLine() + "; " + text.ReadLine() + "; " + 
+                text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " + 
+                text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " + 
+                text.ReadLine() + ";") + "</desc>");
+            gpx.WriteLine("<trkseg>");
+
+            while (!text.EndOfStream)
             {
-                // The first line of the LTF is skipped, and the next nine lines are joined with "; "
-                // into the track description.
-                text.ReadLine();
-
-                gpx.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?>");
-                gpx.WriteLine("<gpx xmlns=\"http://www.topografix.com/GPX/1/1\" creator=\"LiteTrack\" version=\"1.1\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://www.topografix.com/GPX/1/1 http://www.topografix.com/GPX/1/1/gpx.xsd\">");
-                gpx.WriteLine("<trk>");
-                // Name and description are escaped, as a map's name may hold '&' or '<'.
-                gpx.WriteLine("<name>" + SecurityElement.Escape(nameLTF) + "</name>");
-                gpx.WriteLine("<desc>" + SecurityElement.Escape(text.ReadLine() + "; " + text.ReadLine() + "; " + 
-                    text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " + 
-                    text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " + 
-                    text.ReadLine() + ";") + "</desc>");
-                gpx.WriteLine("<trkseg>");
-
-                while (!text.EndOfStream)
+                try
                 {
-                    try
-                    {
-                        string line = text.ReadLine();
-                        // A point line needs at least two spaces. Latitude is the text before the
-                        // first space and longitude the text between the first and last space;
-                        // whatever follows the last space is dropped. For example, "55,75 37,62 120"
-                        // gives lat 55.75 and lon 37.62.
-                        int i = line.IndexOf(" ");
-                        int c = line.LastIndexOf(" ");
-                        // Commas become dots so that values written with a decimal comma still form
-                        // valid XML numbers.
-                        String Lat = line.Substring(0, i).Replace(",", ".");
-                        String Lon = line.Substring(i + 1, c - i - 1).Replace(",", ".");
+                    string line = text.ReadLine();
+                    // A point line needs at least two spaces. Latitude is the text before the
+                    // first space and longitude the text between the first and last space;
+                    // whatever follows the last space is dropped. For example, "55,75 37,62 120"
+                    // gives lat 55.75 and lon 37.62.
+                    int i = line.IndexOf(" ");
+                    int c = line.LastIndexOf(" ");
+                    // Commas become dots so that values written with a decimal comma still form
+                    // valid XML numbers.
+                    String Lat = line.Substring(0, i).Replace(",", ".");
+                    String Lon = line.Substring(i + 1, c - i - 1).Replace(",", ".");
 
-                        gpx.WriteLine("<trkpt lat=\"" + Lat + "\" lon=\"" + Lon + "\">");
-                        gpx.WriteLine("</trkpt>");
-                    }
-                    catch { }
+                    gpx.WriteLine("<trkpt lat=\"" + Lat + "\" lon=\"" + Lon + "\">");
+                    gpx.WriteLine("</trkpt>");
                 }
-
-                gpx.WriteLine("</trkseg>");
-                gpx.WriteLine("</trk>");
-                gpx.WriteLine("</gpx>");
+                catch { }
             }
+
+            gpx.WriteLine("</trkseg>");
+            gpx.WriteLine("</trk>");
+            gpx.WriteLine("</gpx>");
+            gpx.Close();
+            text.Close();
             msgGpx = "   Done!"; this.Refresh();
             return;
         }
@@ -273,51 +274,52 @@ namespace LiteTrack
             string pathLTF = ltf.Substring(0, ltf.LastIndexOf("."));
             string nameLTF = pathLTF.Substring(pathLTF.LastIndexOfAny(new char[] {'\\', '/'}) + 1);
 
+            // The files are closed by using as well, should reading or writing throw.
+            using var text = new StreamReader(ltf);
+            text.ReadLine();
+
             // Create KML file
-            using (var text = new StreamReader(ltf))
-            using (StreamWriter kml = new StreamWriter(pathLTF + ".kml", false))
+            using StreamWriter kml = new StreamWriter(pathLTF + ".kml", false);
+            kml.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+            kml.WriteLine("<kml xmlns=\"http://www.opengis.net/kml/2.2\">");
+            kml.WriteLine("<Document>");
+            kml.WriteLine("<name>" + SecurityElement.Escape(nameLTF) + "</name>");
+            // These nine lines must be read in the same order and count as in the GPX export so
+            // that both files get the same description.
+            kml.WriteLine("<description>" + SecurityElement.Escape(text.ReadLine() + "; " + text.ReadLine() + "; " +
+                text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " +
+                text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " +
+                text.ReadLine() + ";") + "</description>");
+            kml.WriteLine("<Placemark>");
+            kml.WriteLine("<LineString>");
+            kml.WriteLine("<coordinates>");
+
+            // Point lines are parsed with the same rules as in the GPX export, and lines that
+            // cannot be parsed are skipped.
+            while (!text.EndOfStream)
             {
-                text.ReadLine();
-
-                kml.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-                kml.WriteLine("<kml xmlns=\"http://www.opengis.net/kml/2.2\">");
-                kml.WriteLine("<Document>");
-                kml.WriteLine("<name>" + SecurityElement.Escape(nameLTF) + "</name>");
-                // These nine lines must be read in the same order and count as in the GPX export so
-                // that both files get the same description.
-                kml.WriteLine("<description>" + SecurityElement.Escape(text.ReadLine() + "; " + text.ReadLine() + "; " +
-                    text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " +
-                    text.ReadLine() + "; " + text.ReadLine() + "; " + text.ReadLine() + "; " +
-                    text.ReadLine() + ";") + "</description>");
-                kml.WriteLine("<Placemark>");
-                kml.WriteLine("<LineString>");
-                kml.WriteLine("<coordinates>");
-
-                // Point lines are parsed with the same rules as in the GPX export, and lines that
-                // cannot be parsed are skipped.
-                while (!text.EndOfStream)
+                try
                 {
-                    try
-                    {
-                        string line = text.ReadLine();
-                        int i = line.IndexOf(" ");
-                        int c = line.LastIndexOf(" ");
-                        String Lat = line.Substring(0, i).Replace(",", ".");
-                        String Lon = line.Substring(i + 1, c - i - 1).Replace(",", ".");
+                    string line = text.ReadLine();
+                    int i = line.IndexOf(" ");
+                    int c = line.LastIndexOf(" ");
+                    String Lat = line.Substring(0, i).Replace(",", ".");
+                    String Lon = line.Substring(i + 1, c - i - 1).Replace(",", ".");
 
-                        // KML coordinates run longitude first, then latitude, with altitude fixed at
-                        // 0.
-                        kml.WriteLine(Lon + "," + Lat + ",0");
-                    }
-                    catch { }
+                    // KML coordinates run longitude first, then latitude, with altitude fixed at
+                    // 0.
+                    kml.WriteLine(Lon + "," + Lat + ",0");
                 }
-
-                kml.WriteLine("</coordinates>");
-                kml.WriteLine("</LineString>");
-                kml.WriteLine("</Placemark>");
-                kml.WriteLine("</Document>");
-                kml.WriteLine("</kml>");
+                catch { }
             }
+
+            kml.WriteLine("</coordinates>");
+            kml.WriteLine("</LineString>");
+            kml.WriteLine("</Placemark>");
+            kml.WriteLine("</Document>");
+            kml.WriteLine("</kml>");
+            kml.Close();
+            text.Close();
             msgKml = "   Done!"; this.Refresh();
             return;
         }
@@ -407,19 +409,18 @@ namespace LiteTrack
             if (res != DialogResult.No)
             {
                 msgClr = "in progress..."; this.Refresh();
-                // The connection is closed even when the delete or the vacuum throws.
-                using (SQLiteConnection cn = new SQLiteConnection("Data Source=|DataDirectory|CellDB.lcf;"))
-                {
-                    // Only cells with both coordinates exactly 0 are removed; a cell with just one
-                    // zero coordinate is kept.
-                    SQLiteCommand cm = new SQLiteCommand("DELETE FROM CELL WHERE LON = 0 AND LAT = 0", cn);
-                    cn.Open();
-                    cm.ExecuteNonQuery();
-                    // VACUUM rebuilds the file so that space freed by the delete is given back to the
-                    // file system.
-                    cm = new SQLiteCommand("VACUUM", cn);
-                    cm.ExecuteNonQuery();
-                }
+                // The connection is closed by using as well, should the delete or the vacuum throw.
+                using SQLiteConnection cn = new SQLiteConnection("Data Source=|DataDirectory|CellDB.lcf;");
+                // Only cells with both coordinates exactly 0 are removed; a cell with just one
+                // zero coordinate is kept.
+                SQLiteCommand cm = new SQLiteCommand("DELETE FROM CELL WHERE LON = 0 AND LAT = 0", cn);
+                cn.Open();
+                cm.ExecuteNonQuery();
+                // VACUUM rebuilds the file so that space freed by the delete is given back to the
+                // file system.
+                cm = new SQLiteCommand("VACUUM", cn);
+                cm.ExecuteNonQuery();
+                cn.Close();
                 msgClr = "   Done!";
                 this.Refresh();
             }
