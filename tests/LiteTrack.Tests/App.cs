@@ -173,7 +173,7 @@ namespace LiteTrack.Tests
             m.Invoke(c, new object[] { args });
         }
 
-        private void AnswerBoxes(object sender, EventArgs e)
+        internal static void AnswerBoxes(object sender, EventArgs e)
         {
             foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -135,11 +134,7 @@ namespace LiteTrack.Tests
         {
             using (Timer t = new Timer { Interval = 100 })
             {
-                t.Tick += (s, e) =>
-                {
-                    foreach (Form f in new ArrayList(Application.OpenForms))
-                        if (f.GetType().Name == "MessageBoxForm") f.Close();
-                };
+                t.Tick += App.AnswerBoxes;
                 t.Start();
                 action();
             }

@@ -92,15 +92,7 @@ namespace LiteTrack.Tests
                 {
                     g.Clear(Color.White);
                     g.DrawString(new string('\n', 9) + DateTime.Parse(d.Time).ToLongTimeString(), f, Brushes.Black, page.Width / 2 - 10, 10);
-                    int dark = 0, differ = 0;
-                    for (int y = 0; y < page.Height; y++)
-                        for (int x = page.Width / 2 - 10; x < page.Width; x++)
-                            if (want.GetPixel(x, y).GetBrightness() < 0.4f)
-                            {
-                                dark++;
-                                if (page.GetPixel(x, y).GetBrightness() >= 0.4f) differ++;
-                            }
-                    Assert.InRange(differ, 0, dark / 10);
+                    AssertDrawn(want, page, page.Width / 2 - 10, 0.4f);
                 }
             }
         }
@@ -179,15 +171,7 @@ namespace LiteTrack.Tests
                     g.CopyFromScreen(gadget.PointToScreen(new Point(150, 130)), Point.Empty, shot.Size);
                     w.Clear(Color.Lavender);
                     w.DrawString("100%\n-150mA\n4.150V\n0.5°C", f, b, 0, 0);
-                    int dark = 0, differ = 0;
-                    for (int y = 0; y < want.Height; y++)
-                        for (int x = 0; x < want.Width; x++)
-                            if (want.GetPixel(x, y).GetBrightness() < 0.4f)
-                            {
-                                dark++;
-                                if (shot.GetPixel(x, y).GetBrightness() >= 0.6f) differ++;
-                            }
-                    Assert.InRange(differ, 0, dark / 10);
+                    AssertDrawn(want, shot, 0, 0.6f);
                 }
                 Environment.SetEnvironmentVariable("BATTERY_TEMP", null);
                 Environment.SetEnvironmentVariable("BATTERY_CURRENT", null);
@@ -249,6 +233,23 @@ namespace LiteTrack.Tests
         // GPSReader's rules for a report: the first time only seeds, a repeated time is dropped, a
         // PDOP at MAXDOP (5) keeps the position out, no satellite list means searching, knots turn
         // into km/h, and reports after Stop are ignored.
+        /// <summary>
+        /// At most a tenth of the dark pixels of want, from column x0 on, are at or above the
+        /// given brightness in got.
+        /// </summary>
+        private static void AssertDrawn(Bitmap want, Bitmap got, int x0, float light)
+        {
+            int dark = 0, differ = 0;
+            for (int y = 0; y < want.Height; y++)
+                for (int x = x0; x < want.Width; x++)
+                    if (want.GetPixel(x, y).GetBrightness() < 0.4f)
+                    {
+                        dark++;
+                        if (got.GetPixel(x, y).GetBrightness() >= light) differ++;
+                    }
+            Assert.InRange(differ, 0, dark / 10);
+        }
+
         private static GpsPosition Fix(int second, float pdop, Satellite[] sats)
         {
             return new GpsPosition {
