@@ -235,14 +235,14 @@ namespace LiteTrack
                     // The tap is changed to coordinates and back into canvas pixels, so the 2x
                     // mode and the view offset are handled the same way as for the POI positions.
                     PointD c =
-                    Mtd.ClipPointToCoords(((Image)Map).Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, ((Image)Clip).Size, e.X, e.Y);
-                    Point p = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS, c.X, c.Y, wgsFlag);
+                    Mtd.ClipPointToCoords(Map.Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, Clip.Size, e.X, e.Y);
+                    Point p = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS, c.X, c.Y, wgsFlag);
 
                     // The list is searched from the end, so the POI added last wins where flags
                     // overlap.
                     for (int i = (POIbuf.Count - 1); i > -1; i--) {
                         POI cp = (POI)POIbuf[i];
-                        Point q = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS, cp.X, cp.Y, wgsFlag);
+                        Point q = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS, cp.X, cp.Y, wgsFlag);
                         // The hit box is 38 x 40 px around the point and covers the flag, which is
                         // drawn 14 px left and 15 px up from it.
                         Rectangle r = new Rectangle(q.X - 19, q.Y - 20, 38, 40);
@@ -288,9 +288,9 @@ namespace LiteTrack
                 this.Refresh();
 
                 PointD a =
-                Mtd.ClipPointToCoords(((Image)Map).Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, ((Image)Clip).Size, mX, mY);
+                Mtd.ClipPointToCoords(Map.Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, Clip.Size, mX, mY);
                 PointD b =
-                Mtd.ClipPointToCoords(((Image)Map).Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, ((Image)Clip).Size, e.X, e.Y);
+                Mtd.ClipPointToCoords(Map.Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, Clip.Size, e.X, e.Y);
                 // Stores the area with X1 west of X2 and Y1 north of Y2, whichever way the
                 // rectangle was dragged.
                 if (a.X <= b.X) {
@@ -329,9 +329,9 @@ namespace LiteTrack
                     mX = bmpCX + (mX - e.X);
                     mY = bmpCY + (mY - e.Y);
                     if (mX < bmpCX && mX >= this.Width / 2) bmpCX = mX;
-                    if (mX > bmpCX && mX < ((Image)Bmp).Width - this.Width / 2) bmpCX = mX;
+                    if (mX > bmpCX && mX < Bmp.Width - this.Width / 2) bmpCX = mX;
                     if (mY < bmpCY && mY >= this.Height / 2) bmpCY = mY;
-                    if (mY > bmpCY && mY < ((Image)Bmp).Height - this.Height / 2) bmpCY = mY;
+                    if (mY > bmpCY && mY < Bmp.Height - this.Height / 2) bmpCY = mY;
                     ShowTrackBmp();
                 }
                 // Resets the drag reference to the current point so each move adds only its own
@@ -358,11 +358,11 @@ namespace LiteTrack
             // The first double tap sets the base point and turns on MarkFlag, and each later one
             // replaces the destination point. Both use the last press position.
             if (!MarkFlag) {
-                mrkC1 = Mtd.ClipPointToCoords(((Image)Map).Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, ((Image)Clip).Size, mX, mY);
+                mrkC1 = Mtd.ClipPointToCoords(Map.Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, Clip.Size, mX, mY);
                 SetMarkPoint(out mrkP1, mrkC1.Y, mrkC1.X);
             }
             else {
-                mrkC2 = Mtd.ClipPointToCoords(((Image)Map).Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, ((Image)Clip).Size, mX, mY);
+                mrkC2 = Mtd.ClipPointToCoords(Map.Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag, Z2xFlag, Clip.Size, mX, mY);
                 SetMarkPoint(out mrkP2, mrkC2.Y, mrkC2.X);
             }
         }
@@ -419,7 +419,7 @@ namespace LiteTrack
                     pCenter.Y = GpsData.Lat;
                 }
                 else pCenter = Mtd.MapPointToCoords
-                    (((Image)Map).Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag);
+                    (Map.Size, mapW, mapN, mapE, mapS, mapCX, mapCY, wgsFlag);
 
                 LoadZoomDataToMap(zIndex);
                 CalcTiledMap(pCenter.X, pCenter.Y);
@@ -464,7 +464,7 @@ namespace LiteTrack
             mapE = pCoords.X;
             mapS = pCoords.Y;
 
-            mapP = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS,
+            mapP = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
                                         GpsData.Lon, GpsData.Lat, wgsFlag);
             if (CntFlag) {
                 mapCX = mapP.X;
@@ -473,7 +473,7 @@ namespace LiteTrack
             }
             else {
                 Point p =
-                Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS, cLon, cLat, wgsFlag);
+                Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS, cLon, cLat, wgsFlag);
                 mapCX = p.X;
                 mapCY = p.Y;
             }
@@ -511,10 +511,10 @@ namespace LiteTrack
             // The wizard fields are filled only when an area was dragged. Otherwise the wizard
             // opens empty.
             if (area.X1 != NODATA) {
-                ((GPSReader)this.Parent).MapWizard.tbMapW.Text = ((double)area.X1).ToString();
-                ((GPSReader)this.Parent).MapWizard.tbMapN.Text = ((double)area.Y1).ToString();
-                ((GPSReader)this.Parent).MapWizard.tbMapE.Text = ((double)area.X2).ToString();
-                ((GPSReader)this.Parent).MapWizard.tbMapS.Text = ((double)area.Y2).ToString();
+                ((GPSReader)this.Parent).MapWizard.tbMapW.Text = area.X1.ToString();
+                ((GPSReader)this.Parent).MapWizard.tbMapN.Text = area.Y1.ToString();
+                ((GPSReader)this.Parent).MapWizard.tbMapE.Text = area.X2.ToString();
+                ((GPSReader)this.Parent).MapWizard.tbMapS.Text = area.Y2.ToString();
                 ((GPSReader)this.Parent).MapWizard.tbName.Focus();
             }
             EnableDArea(false);
@@ -542,8 +542,8 @@ namespace LiteTrack
             mapE = 180;
             mapN = 90;
             mapS = -90;
-            GpsData.Lat = (double)(mapN + mapS) / 2;
-            GpsData.Lon = (double)(mapW + mapE) / 2;
+            GpsData.Lat = (mapN + mapS) / 2;
+            GpsData.Lon = (mapW + mapE) / 2;
             MapHandler(false);
             ShowPosition();
         }
@@ -790,7 +790,7 @@ namespace LiteTrack
         private void MapHandler(bool hourglass) 
         {
             if (!TileFlag) {
-                mapP = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS,
+                mapP = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
                                             GpsData.Lon, GpsData.Lat, wgsFlag);
                 if (CntFlag) {
                     mapCX = mapP.X;
@@ -823,8 +823,8 @@ namespace LiteTrack
                     mapP.Y = mapCY = (int)(512 + 256 * (pCoords.Y - (int)pCoords.Y));
                 }
                 else {
-                    int w = ((Image)Clip).Width / 2;
-                    int h = ((Image)Clip).Height / 2;
+                    int w = Clip.Width / 2;
+                    int h = Clip.Height / 2;
                     // In free-pan mode the view centre must stay at least half a clip away from
                     // each canvas edge. Each step moves the canvas contents by one tile and shifts
                     // mapCX by 256 px, so the same map spot stays under the view.
@@ -868,7 +868,7 @@ namespace LiteTrack
                 mapE = pBL.X; mapS = pBL.Y;
                 
                 if (!CntFlag) 
-                    mapP = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS,
+                    mapP = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
                                              GpsData.Lon, GpsData.Lat, wgsFlag);
             }
         }
@@ -1438,7 +1438,7 @@ namespace LiteTrack
                         n = -1;
                         break;
                     }
-                    pMap = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS,
+                    pMap = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
                                                 lon, lat, wgsFlag);
                     if (!sprFlag)
                         g.FillEllipse(b, pMap.X, pMap.Y, 4, 4);
@@ -1659,7 +1659,7 @@ namespace LiteTrack
             Graphics g;
             Point p = new Point();
             if (!TileFlag) {
-                p = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS,
+                p = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
                                         cp.X, cp.Y, wgsFlag);
                 g = Graphics.FromImage(Map);
                 DrawPOIFlag(g, p.X - 14, p.Y - 15);
@@ -1937,7 +1937,7 @@ namespace LiteTrack
             MarkFlag = true;
             // Picture maps mark in canvas pixels. Tiled maps mark in level-wide pixels, which
             // ClipMarkerX turns back into the current view.
-            if (!TileFlag) mrkP = Mtd.CoordsToMapPoint(((Image)Map).Size, mapW, mapN, mapE, mapS,
+            if (!TileFlag) mrkP = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
                                         TargetLongitude, TargetLatitude, wgsFlag);
             else mrkP = Mtd.CoordsToMapPoint(TargetLongitude, TargetLatitude, tile1OSMX, tile1OSMY, tileZoom);
             if (NaviFlag) ShowPosition();
