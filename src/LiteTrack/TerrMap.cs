@@ -51,8 +51,8 @@ namespace LiteTrack
         private Timer tTimer;
         private System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(LiteTrack.Properties.Resources));
 
-        private double  oldLat = -999;
-        private double  oldLon = -999;
+        private double  oldLat = NODATA;
+        private double  oldLon = NODATA;
         private double gap = 0.00001;
         private double mapW = 0;
         private double mapE = 0;
