@@ -2378,8 +2378,7 @@ namespace LiteTrack
                 // Every 50th point gets a heading sprite and, if enabled, its coordinates.
                 if (++i == autosave) {
                     b.Color = Color.Black;
-                    string h = s.Substring(z + 1);
-                    Sprite(bmpX, bmpY, Mtd.StringToDouble(h), g);
+                    Sprite(bmpX, bmpY, Mtd.StringToDouble(s.Substring(z + 1)), g);
                     if (PtsFlag) {
                         b.Color = Color.Green;
                         int x = lat.IndexOf(k) + 5;
