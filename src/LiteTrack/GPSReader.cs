@@ -563,9 +563,7 @@ namespace LiteTrack
 				// If the keyboard would cover the button bar, it is moved to sit just above the
 				// bar.
 				IntPtr ptr = Mtd.WindowFromPoint(new Point(0, Screen.PrimaryScreen.Bounds.Bottom - 1));
-				IntPtr BtnBarHandle = BtnBar.Handle;
-				IntPtr BtnBarHandle_0 = BtnBar.Controls[0].Handle;
-				if(ptr == BtnBarHandle || ptr == BtnBarHandle_0) Mtd.MoveSip(this.Height-112);
+				if(ptr == BtnBar.Handle || ptr == BtnBar.Controls[0].Handle) Mtd.MoveSip(this.Height-112);
 			}
 
 			if(Controls.Contains(MapWizard))
@@ -795,7 +793,7 @@ namespace LiteTrack
 			PictureBox clip = new PictureBox();
 			Controls.Add(clip);
 			clip.BringToFront();
-			bool POIMold = Controls.Contains(PoiPic);
+			bool poiPicOpen = Controls.Contains(PoiPic);
 			int i;
 			if(rising)
 			{
@@ -817,7 +815,7 @@ namespace LiteTrack
 					clip.Size = new System.Drawing.Size(200, 45*i);
 					clip.Location = new Point(BtnMenu.Left, BtnMenu.Bottom - 45*i);
 					clip.Image = new Bitmap(BtnMenu.clip);
-					if(!POIMold)
+					if(!poiPicOpen)
 					{
 						clip.Refresh();
 						TrnMap.Refresh();
