@@ -1499,16 +1499,16 @@ namespace Custom
         #region Galleggiante
         private void Sprite(int x, int y, double heading, Graphics g)
         {
-            double num = heading;
+            double h = heading;
             double a;
-            a = Math.PI*(num)/180;
+            a = Math.PI*(h)/180;
             // Heading is degrees clockwise from north. Screen y grows downward, hence y − cos. The
             // tip is 12 pixels ahead and the base corners 6 pixels to each side. For example,
             // heading 90 puts the tip at (x+12, y).
             Point p0 = new Point(x+(int)(Math.Sin(a)*12), y-(int)(Math.Cos(a)*12));
-            a = Math.PI*(num-90)/180;
+            a = Math.PI*(h-90)/180;
             Point p1 = new Point(x+(int)(Math.Sin(a)*6), y-(int)(Math.Cos(a)*6));
-            a = Math.PI*(num+90)/180;
+            a = Math.PI*(h+90)/180;
             Point p2 = new Point(x+(int)(Math.Sin(a)*6), y-(int)(Math.Cos(a)*6));
             g.FillPolygon(brush, new Point[]{p0, p1, p2});
             g.DrawPolygon(new Pen(Color.Black), new Point[]{p0, p1, p2});
