@@ -41,7 +41,7 @@ namespace CustomGPS
             this.GPSDeviceState = gpsdevicestate.DeviceState.ToString();
             this.GPSServiceState = gpsdevicestate.ServiceState.ToString();
             if (GPSStateUpdated != null)
-                GPSStateUpdated((object)sender, args);
+                GPSStateUpdated(sender, args);
 
         }
 
@@ -79,7 +79,7 @@ namespace CustomGPS
             if ((gpsposition.SatellitesInViewCountValid))
                 this.Satellites = gpsposition.GetSatellitesInView();  
             if (PositionUpdated != null)
-                PositionUpdated((object)sender, args);
+                PositionUpdated(sender, args);
 
         }
 
