@@ -409,7 +409,7 @@ namespace Custom
 
             clip.BringToFront();
                  
-            bool gadg = Controls.Contains(PoiPic);
+            bool poiPicOpen = Controls.Contains(PoiPic);
 
            
             if (rising)
@@ -436,7 +436,7 @@ namespace Custom
                     // When the POI picture is open, the whole panel is repainted so the shrinking
                     // clip does not leave marks over it. Otherwise only the clip and the map are
                     // redrawn.
-                    if (!gadg) { clip.Refresh(); TrnMap.Refresh(); }
+                    if (!poiPicOpen) { clip.Refresh(); TrnMap.Refresh(); }
                     else this.Refresh();
                     Thread.Sleep(10);
                     clip.Image.Dispose();
