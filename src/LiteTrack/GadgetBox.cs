@@ -319,9 +319,8 @@ public class GadgetBox : PictureBox
   private void GetPowStatus(Graphics g)
   {
     if (GetSystemPowerStatusEx2(SystemPowerStatusEx2, (UInt32)Marshal.SizeOf(SystemPowerStatusEx2), true) == 0) return;
-    Graphics gr = g;
     using (Pen outline = new Pen(Color.FromArgb(80, 80, 80), 4))
-      gr.DrawPolygon(outline, new Point[] { new Point(15, 225), new Point(15, 135), 
+      g.DrawPolygon(outline, new Point[] { new Point(15, 225), new Point(15, 135), 
                                   new Point(25, 135), new Point(25, 125), new Point(45, 125), 
                                   new Point(45, 135), new Point(55, 135), new Point(55, 225) });
     brush.Color = Color.DarkCyan;
