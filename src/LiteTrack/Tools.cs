@@ -351,14 +351,14 @@ namespace LiteTrack
             SQLiteConnection cn = new SQLiteConnection("Data Source=|DataDirectory|CellDB.lcf;");
 
             SQLiteCommand cm = new SQLiteCommand("SELECT MAX(ROWID) FROM CELL", cn);
-            long i0 = 0;
+            long maxRowId = 0;
             cn.Open();
             try
             {
-                // On an empty table MAX returns DBNull, the cast throws, and i0 stays 0. The label
+                // On an empty table MAX returns DBNull, the cast throws, and maxRowId stays 0. The label
                 // shows the highest ROWID, which can be larger than the real row count after Trim
                 // has deleted rows.
-                i0 = (long)cm.ExecuteScalar();
+                maxRowId = (long)cm.ExecuteScalar();
             }
             catch { }
             cn.Close();
@@ -388,7 +388,7 @@ namespace LiteTrack
             lb.ForeColor = Color.FromArgb(0, 64, 128);
             lb.Location = new System.Drawing.Point(0, 0);
             lb.Size = new System.Drawing.Size(240, 32);
-            lb.Text = " CELL table * " + i0 + " rows (" + i + " shown)";
+            lb.Text = " CELL table * " + maxRowId + " rows (" + i + " shown)";
 
             this.Controls.Add(lb);
             this.Controls.Add(dg);
