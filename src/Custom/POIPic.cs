@@ -89,7 +89,7 @@ namespace Custom
             ccd.Title = "Shot to POI";
             ccd.Resolution = new Size(320, 240);
             ccd.Mode = CameraCaptureMode.Still;
-            ccd.Owner = ((System.Windows.Forms.UserControl)this).Parent;
+            ccd.Owner = this.Parent;
 
             desc = new TextBox();
             desc.Multiline = true;
