@@ -105,7 +105,7 @@ namespace Custom
 
         private void targetForm_KeyDown(object sender, KeyEventArgs e)
         {
-            if ((int)e.KeyCode == 195)
+            if (e.KeyCode == (Keys)HardwareKeys.ApplicationKey3)
                 switchwl();
         }
 
