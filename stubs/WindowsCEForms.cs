@@ -42,7 +42,7 @@ namespace Microsoft.WindowsCE.Forms
                 MethodInfo onKeyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
                 foreach (HardwareButton b in buttons.ToArray())
                     if (b.HardwareKey == hk && b.AssociatedControl != null && !b.AssociatedControl.IsDisposed)
-                        onKeyDown.Invoke(b.AssociatedControl, new object[] { new KeyEventArgs((Keys)(int)hk) });
+                        onKeyDown.Invoke(b.AssociatedControl, new object[] { new KeyEventArgs((Keys)hk) });
                 return true;
             }
         }
