@@ -102,7 +102,7 @@ namespace LiteTrack.Tests
 
         static Tools ToolsPanel(App app) { return App.Field<Tools>(app.Reader, "ToolsPanel"); }
 
-        // Job 16: with cell lookup on and the GPS off, the serving cell is shown as MobileCell.
+        // With cell lookup on and the GPS off, the serving cell is shown as MobileCell.
         [Fact]
         public void CellLookupShowsTheServingCellWithTheGpsOff()
         {
@@ -116,7 +116,7 @@ namespace LiteTrack.Tests
             }
         }
 
-        // Job 15: an unknown cell is kept at 0,0; Update resolves it, Show lists the rows, Trim
+        // An unknown cell is kept at 0,0; Update resolves it, Show lists the rows, Trim
         // deletes the rows still at 0,0.
         [Fact]
         public void ToolsUpdateShowAndTrimTheCellsDatabase()
@@ -144,7 +144,7 @@ namespace LiteTrack.Tests
             }
         }
 
-        // Job 21, the weather page: the gadget's third page draws the forecast of the set location.
+        // The weather page: the gadget's third page draws the forecast of the set location.
         [Fact]
         public void GadgetWeatherPageShowsTheForecastOfTheLocation()
         {

@@ -11,7 +11,7 @@ using Xunit;
 namespace LiteTrack.Tests
 {
     /// <summary>
-    /// Jobs 5, 6 and 7: maps made by the map wizard from the tile service stand-in, loaded and
+    /// Maps made by the map wizard from the tile service stand-in, loaded and
     /// deleted through the Map menu; then the .lmf layout DBMap and TerrMap read, and the
     /// wizard's refusals.
     /// </summary>

@@ -9,7 +9,7 @@ using Xunit;
 namespace LiteTrack.Tests
 {
     /// <summary>
-    /// Jobs 4, 6, 8, 11, 12, 13, 14 and 23 on the default world map, through the program's bar,
+    /// On the default world map, through the program's bar,
     /// menus and pages.
     /// </summary>
     public class MapJobsTests

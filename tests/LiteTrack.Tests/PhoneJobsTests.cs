@@ -9,8 +9,8 @@ using Xunit;
 namespace LiteTrack.Tests
 {
     /// <summary>
-    /// Jobs 2, 3, 4, 9, 21, 22 and 24 with the GPS stand-in replaying stubs/sample.nmea, and the
-    /// rules of GPSReader they rest on.
+    /// The program with the GPS stand-in replaying stubs/sample.nmea, and the rules of GPSReader
+    /// it rests on.
     /// </summary>
     public class PhoneJobsTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace LiteTrack.Tests
 {
     /// <summary>
-    /// Jobs 18 (settings), 17 (GPS sleep) and 10 (delete a POI), and the rules they rest on: the
+    /// Settings, GPS sleep and deleting a POI, and the rules they rest on: the
     /// settings file, the decimal mark of a typed POI and paths that the framework gives with '/'.
     /// </summary>
     public class SettingsPoiTests
