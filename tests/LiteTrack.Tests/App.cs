@@ -169,7 +169,7 @@ namespace LiteTrack.Tests
             MethodInfo m = null;
             for (Type t = c.GetType(); m == null; t = t.BaseType)
                 m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            object args = name == "OnClick" ? EventArgs.Empty : (object)new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0);
+            object args = name == "OnClick" ? EventArgs.Empty : new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0);
             m.Invoke(c, new object[] { args });
         }
 
