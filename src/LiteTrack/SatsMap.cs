@@ -19,10 +19,10 @@ namespace LiteTrack
 		Satellite[] Sats;
 		Rectangle[] Locs;
 
-		Label l1 = new Label();
-		Label l3 = new Label();
-		CustomLabel l2 = new CustomLabel();
-		CustomLabel l4 = new CustomLabel();
+		Label satTitle = new Label();
+		Label devTitle = new Label();
+		CustomLabel satInfo = new CustomLabel();
+		CustomLabel devInfo = new CustomLabel();
 
 		private Image SatPict;
 		private ComponentResourceManager resources = new ComponentResourceManager(typeof(LiteTrack.Properties.Resources));
@@ -32,27 +32,27 @@ namespace LiteTrack
 			this.Size = new System.Drawing.Size(480, 640);
 			SatPict = (Image)resources.GetObject("ImaSat");
 
-			l1.BackColor = Color.FromArgb(60, 60, 60);
-			l1.ForeColor = Color.White;
-			l1.Text = " Satellite Chart";
-			l2.BackColor = Color.Black;
-			l2.ForeColor = Color.Gray;
-			l2.BorderColor = Color.FromArgb(60, 60, 60);
-			l2.CaretX = 10;
-			l2.TabValue = 200;
-			l2.Text = "Tap a satellite to\nobtain info";
-			l3.BackColor = Color.FromArgb(60, 60, 60);
-			l3.ForeColor = Color.White;
-			l3.Text = " GPS device info";
-			l4.BackColor = Color.Black;
-			l4.ForeColor = Color.Gray;
-			l4.BorderColor = Color.FromArgb(60, 60, 60);
-			l4.CaretX = 10;
+			satTitle.BackColor = Color.FromArgb(60, 60, 60);
+			satTitle.ForeColor = Color.White;
+			satTitle.Text = " Satellite Chart";
+			satInfo.BackColor = Color.Black;
+			satInfo.ForeColor = Color.Gray;
+			satInfo.BorderColor = Color.FromArgb(60, 60, 60);
+			satInfo.CaretX = 10;
+			satInfo.TabValue = 200;
+			satInfo.Text = "Tap a satellite to\nobtain info";
+			devTitle.BackColor = Color.FromArgb(60, 60, 60);
+			devTitle.ForeColor = Color.White;
+			devTitle.Text = " GPS device info";
+			devInfo.BackColor = Color.Black;
+			devInfo.ForeColor = Color.Gray;
+			devInfo.BorderColor = Color.FromArgb(60, 60, 60);
+			devInfo.CaretX = 10;
 
-			Controls.Add(l1);
-			Controls.Add(l2);
-			Controls.Add(l3);
-			Controls.Add(l4);
+			Controls.Add(satTitle);
+			Controls.Add(satInfo);
+			Controls.Add(devTitle);
+			Controls.Add(devInfo);
 		}
 
 		protected override void OnPaintBackground(PaintEventArgs e)
@@ -167,14 +167,14 @@ namespace LiteTrack
 					cx = 210;
 					cy = 190;
 				}
-				l1.Size = new Size(this.Width - cx * 2, 30);
-				l1.Location = new Point(cx * 2, 10);
-				l2.Size = new Size(this.Width - cx * 2 - 1, 105);
-				l2.Location = new Point(cx * 2, 40);
-				l3.Size = new Size(this.Width - cx * 2, 30);
-				l3.Location = new Point(cx * 2, 155);
-				l4.Size = new Size(this.Width - cx * 2 - 1, 105);
-				l4.Location = new Point(cx * 2, 185);
+				satTitle.Size = new Size(this.Width - cx * 2, 30);
+				satTitle.Location = new Point(cx * 2, 10);
+				satInfo.Size = new Size(this.Width - cx * 2 - 1, 105);
+				satInfo.Location = new Point(cx * 2, 40);
+				devTitle.Size = new Size(this.Width - cx * 2, 30);
+				devTitle.Location = new Point(cx * 2, 155);
+				devInfo.Size = new Size(this.Width - cx * 2 - 1, 105);
+				devInfo.Location = new Point(cx * 2, 185);
 			}
 			else
 			{
@@ -188,14 +188,14 @@ namespace LiteTrack
 					cx = 240;
 					cy = 190;
 				}
-				l1.Size = new Size(225, 30);
-				l1.Location = new Point(10, cy * 2);
-				l2.Size = new Size(224, 105);
-				l2.Location = new Point(10, cy * 2 + 30);
-				l3.Size = new Size(225, 30);
-				l3.Location = new Point(245, cy * 2);
-				l4.Size = new Size(224, 105);
-				l4.Location = new Point(245, cy * 2 + 30);
+				satTitle.Size = new Size(225, 30);
+				satTitle.Location = new Point(10, cy * 2);
+				satInfo.Size = new Size(224, 105);
+				satInfo.Location = new Point(10, cy * 2 + 30);
+				devTitle.Size = new Size(225, 30);
+				devTitle.Location = new Point(245, cy * 2);
+				devInfo.Size = new Size(224, 105);
+				devInfo.Location = new Point(245, cy * 2 + 30);
 			}
 		}
 		
@@ -224,7 +224,7 @@ namespace LiteTrack
 		public void Update(Satellite[] satellites, string devname)
 		{
 			// Returns here only when given the array already shown; a new array, even of the same
-			// length, redraws the chart and renews Locs and l4.
+			// length, redraws the chart and renews Locs and devInfo.
 			if (satellites != null && 
 				Sats != null && 
 				satellites == Sats) return;
@@ -235,9 +235,9 @@ namespace LiteTrack
 			Locs = null; 
 			this.Refresh();
 
-			if (Sats == null) l2.Text = "Tap a satellite to\nobtain info";
-			if (devname == "") l4.Text = "No device info\navailable";
-			else l4.Text = devname;
+			if (Sats == null) satInfo.Text = "Tap a satellite to\nobtain info";
+			if (devname == "") devInfo.Text = "No device info\navailable";
+			else devInfo.Text = devname;
 		}
 
 		public void ShowInfo(int SatIndex)
@@ -246,7 +246,7 @@ namespace LiteTrack
 			if (Sats[SatIndex].SignalStrength >= 15) s = " (avrg)";
 			if (Sats[SatIndex].SignalStrength >= 25) s = " (good)";
 			if (Sats[SatIndex].SignalStrength >= 30) s = " (good)";
-			l2.Text = 
+			satInfo.Text = 
 				"SatID: " + Sats[SatIndex].Id.ToString() + "\n" +
 				"Azimuth: " + Sats[SatIndex].Azimuth.ToString() + "\n" +
 				"Elevation: " + Sats[SatIndex].Elevation.ToString() + "\n" +

@@ -66,7 +66,7 @@ namespace LiteTrack.Tests
                 Satellite s = App.Field<Satellite[]>(chart, "Sats")[0];
                 app.Tap(chart, locs[0].X + 13, locs[0].Y + 13);
                 Assert.Equal("SatID: " + s.Id + "\nAzimuth: " + s.Azimuth + "\nElevation: " + s.Elevation + "\nSignal: " + s.SignalStrength,
-                    App.Field<Custom.CustomLabel>(chart, "l2").Text.Substring(0, App.Field<Custom.CustomLabel>(chart, "l2").Text.IndexOf(" (")));
+                    App.Field<Custom.CustomLabel>(chart, "satInfo").Text.Substring(0, App.Field<Custom.CustomLabel>(chart, "satInfo").Text.IndexOf(" (")));
             }
             File.Delete(nmea);
         }
