@@ -92,13 +92,13 @@ namespace Custom
 
         private void PaintCaption(Graphics gr, string text, int y)
         {
-            int akw = Width / 2 - (int)gr.MeasureString(text, fontT).Width / 2;
+            int textX = Width / 2 - (int)gr.MeasureString(text, fontT).Width / 2;
             brush.Color = Color.FromArgb(180, 180, 180);
             gr.FillRectangle(brush, 0, y, Width, 48);
             brush.Color = Color.FromArgb(220, 220, 220);
-            gr.DrawString(text, fontT, brush, akw + 1, y);
+            gr.DrawString(text, fontT, brush, textX + 1, y);
             brush.Color = Color.FromArgb(120, 120, 120);
-            gr.DrawString(text, fontT, brush, akw, y - 2);
+            gr.DrawString(text, fontT, brush, textX, y - 2);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -49,11 +49,11 @@ namespace LiteTrack
         {
             Graphics gr = e.Graphics;
             String msg;
-            int akw;
+            int textX;
 
             msg = "Export Tracks";
             // The caption is centred by measuring its width in the title font.
-            akw = Width / 2 - (int)gr.MeasureString(msg, fontT).Width / 2;
+            textX = Width / 2 - (int)gr.MeasureString(msg, fontT).Width / 2;
             // Fill background rectangle
             brush.Color = Color.FromArgb(180, 180, 180);
             gr.FillRectangle(brush, 0, 0, Width, 48);
@@ -61,9 +61,9 @@ namespace LiteTrack
             brush.Color = Color.FromArgb(220, 220, 220);
             // The light copy is drawn first, 1 pixel right and 2 pixels lower, and the darker copy
             // goes over it to give a raised look.
-            gr.DrawString(msg, fontT, brush, akw + 1, 0);
+            gr.DrawString(msg, fontT, brush, textX + 1, 0);
             brush.Color = Color.FromArgb(120, 120, 120);
-            gr.DrawString(msg, fontT, brush, akw, -2);
+            gr.DrawString(msg, fontT, brush, textX, -2);
 
             Custom.Mtd.DrawButton(gr, 15, 63, 140, 80, "Browse", false);
             Custom.Mtd.DrawButton(gr, 170, 63, 140, 80, "GPX", false);
@@ -79,15 +79,15 @@ namespace LiteTrack
             }
 
             msg = "Cells Database";
-            akw = Width / 2 - (int)gr.MeasureString(msg, fontT).Width / 2;
+            textX = Width / 2 - (int)gr.MeasureString(msg, fontT).Width / 2;
             // Fill background rectangle
             brush.Color = Color.FromArgb(180, 180, 180);
             gr.FillRectangle(brush, 0, 188, Width, 49);
             // Output caption
             brush.Color = Color.FromArgb(220, 220, 220);
-            gr.DrawString(msg, fontT, brush, akw + 1, 188);
+            gr.DrawString(msg, fontT, brush, textX + 1, 188);
             brush.Color = Color.FromArgb(120, 120, 120);
-            gr.DrawString(msg, fontT, brush, akw, 186);
+            gr.DrawString(msg, fontT, brush, textX, 186);
 
             Custom.Mtd.DrawButton(gr, 15, 252, 140, 80, "Show", false);
             Custom.Mtd.DrawButton(gr, 170, 252, 140, 80, "Update", false);
