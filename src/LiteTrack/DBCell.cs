@@ -62,16 +62,16 @@ namespace LiteTrack
             return cell;
         }
 
-        public void AddCell(uint key, uint c1, uint c2, uint c3, double lon, double lat)
+        public void AddCell(uint key, uint lac, uint mcc, uint mnc, double lon, double lat)
         {
-            Execute("INSERT INTO CELL (CID, LAC, MCC, MNC, LON, LAT) VALUES (@key, @c1, @c2, @c3, @lon, @lat)",
-                key, c1, c2, c3, lon, lat);
+            Execute("INSERT INTO CELL (CID, LAC, MCC, MNC, LON, LAT) VALUES (@key, @lac, @mcc, @mnc, @lon, @lat)",
+                key, lac, mcc, mnc, lon, lat);
         }
 
-        public void SetCellLocation(uint key, uint c1, uint c2, uint c3, double lon, double lat)
+        public void SetCellLocation(uint key, uint lac, uint mcc, uint mnc, double lon, double lat)
         {
-            Execute("UPDATE CELL SET LAC = @c1, MCC = @c2, MNC = @c3, LON = @lon, LAT = @lat WHERE CID = @key",
-                key, c1, c2, c3, lon, lat);
+            Execute("UPDATE CELL SET LAC = @lac, MCC = @mcc, MNC = @mnc, LON = @lon, LAT = @lat WHERE CID = @key",
+                key, lac, mcc, mnc, lon, lat);
         }
 
         private PointD Location(string sql, object p)
@@ -87,13 +87,13 @@ namespace LiteTrack
             return pd;
         }
 
-        private void Execute(string sql, uint key = 0, uint c1 = 0, uint c2 = 0, uint c3 = 0, double lon = 0d, double lat = 0d)
+        private void Execute(string sql, uint key = 0, uint lac = 0, uint mcc = 0, uint mnc = 0, double lon = 0d, double lat = 0d)
         {
             SQLiteCommand cm = new SQLiteCommand(sql, cn);
             cm.Parameters.AddWithValue("@key", key);
-            cm.Parameters.AddWithValue("@c1", c1);
-            cm.Parameters.AddWithValue("@c2", c2);
-            cm.Parameters.AddWithValue("@c3", c3);
+            cm.Parameters.AddWithValue("@lac", lac);
+            cm.Parameters.AddWithValue("@mcc", mcc);
+            cm.Parameters.AddWithValue("@mnc", mnc);
             cm.Parameters.AddWithValue("@lon", lon);
             cm.Parameters.AddWithValue("@lat", lat);
             cn.Open();
