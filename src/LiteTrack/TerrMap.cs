@@ -859,13 +859,13 @@ namespace LiteTrack
                         } while (mapCY > 1280 - h);
                 }
                 //recalc area and mapP
-                PointD pBL = Mtd.TileXYToCoords(tileNumX + tile1OSMX - 2,
+                PointD pCorner = Mtd.TileXYToCoords(tileNumX + tile1OSMX - 2,
                                         tileNumY + tile1OSMY - 2, tileZoom);
-                mapW = pBL.X; mapN = pBL.Y;
+                mapW = pCorner.X; mapN = pCorner.Y;
 
-                pBL = Mtd.TileXYToCoords(tileNumX + tile1OSMX + 3,
+                pCorner = Mtd.TileXYToCoords(tileNumX + tile1OSMX + 3,
                                         tileNumY + tile1OSMY + 3, tileZoom);
-                mapE = pBL.X; mapS = pBL.Y;
+                mapE = pCorner.X; mapS = pCorner.Y;
                 
                 if (!CntFlag) 
                     mapP = Mtd.CoordsToMapPoint(Map.Size, mapW, mapN, mapE, mapS,
