@@ -101,7 +101,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job5WizardMakesATiledAnAutoscaleAndAnImportedMap()
+        public void WizardMakesATiledAnAutoscaleAndAnImportedMap()
         {
             string pic = Picture();
             try
@@ -143,7 +143,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job6LoadedMapsShowTheirTilesOrPictureZoomAndPan()
+        public void LoadedMapsShowTheirTilesOrPictureZoomAndPan()
         {
             try
             {
@@ -178,7 +178,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job7DeleteRemovesAMapButNotTheDefaultOrTheOneInUse()
+        public void DeleteRemovesAMapButNotTheDefaultOrTheOneInUse()
         {
             try
             {

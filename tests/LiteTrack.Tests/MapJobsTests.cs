@@ -61,7 +61,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job6MapListShowsTheMapsAndLoadsTheChosenOne()
+        public void MapListShowsTheMapsAndLoadsTheChosenOne()
         {
             string lmf = Path.Combine(App.Dir, "MapJobs-list.lmf");
             File.WriteAllText(lmf, "");
@@ -87,7 +87,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job8PoisOfALpfAreDrawnAsFlagsWhereTheyBelong()
+        public void PoisOfALpfAreDrawnAsFlagsWhereTheyBelong()
         {
             Directory.CreateDirectory(App.Docs);
             File.WriteAllLines(Path.Combine(App.Docs, "MapJobs-cities.lpf"), new[] {
@@ -105,7 +105,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job11RecordingWritesATrackFile()
+        public void RecordingWritesATrackFile()
         {
             using (App app = App.Receiving(App.Sample))
             {
@@ -125,7 +125,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job12LoadedTrackIsDrawnWhereItsPointsAreWithItsStats()
+        public void LoadedTrackIsDrawnWhereItsPointsAreWithItsStats()
         {
             Track("MapJobs-load.ltf");
             using (App app = new App())
@@ -144,7 +144,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job13TrackViewerDrawsTheTrackAndSavesItsPicture()
+        public void TrackViewerDrawsTheTrackAndSavesItsPicture()
         {
             string file = Track("MapJobs-view.ltf");
             string bmp = Path.ChangeExtension(file, ".bmp");
@@ -195,7 +195,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job14ToolsExportATrackToGpxAndKml()
+        public void ToolsExportATrackToGpxAndKml()
         {
             string file = Track("MapJobs-export.ltf");
             File.Delete(Path.ChangeExtension(file, ".gpx"));
@@ -216,7 +216,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job23MapControlsZoomPanMeasureAndCentre()
+        public void MapControlsZoomPanMeasureAndCentre()
         {
             using (App app = new App())
             {

@@ -230,9 +230,6 @@ namespace LiteTrack.Tests
             }
         }
 
-        // GPSReader's rules for a report: the first time only seeds, a repeated time is dropped, a
-        // PDOP at MAXDOP (5) keeps the position out, no satellite list means searching, knots turn
-        // into km/h, and reports after Stop are ignored.
         /// <summary>
         /// At most a tenth of the dark pixels of want, from column x0 on, are at or above the
         /// given brightness in got.
@@ -264,6 +261,9 @@ namespace LiteTrack.Tests
             App.Call(app.Reader, "gps_LocationChanged", null, new LocationChangedEventArgs(pos));
         }
 
+        // GPSReader's rules for a report: the first time only seeds, a repeated time is dropped, a
+        // PDOP at MAXDOP (5) keeps the position out, no satellite list means searching, knots turn
+        // into km/h, and reports after Stop are ignored.
         [Fact]
         public void ReportRulesTimeMaxDopSatellitesAndKnots()
         {

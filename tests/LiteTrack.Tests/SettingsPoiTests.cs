@@ -37,7 +37,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job18SettingsAreSavedAndHoldAfterARestart()
+        public void SettingsAreSavedAndHoldAfterARestart()
         {
             Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             string[] saved;
@@ -70,7 +70,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job17GpsSleepsAfterAFixAndWakesAfterThePeriod()
+        public void GpsSleepsAfterAFixAndWakesAfterThePeriod()
         {
             Environment.SetEnvironmentVariable("GPS_NMEA_FILE", App.Sample);
             using (App app = new App("default", "", "", "10000", "True", "False", "False"))
@@ -86,7 +86,7 @@ namespace LiteTrack.Tests
         }
 
         [Fact]
-        public void Job10DeletedPoiLeavesTheMapAndItsFile()
+        public void DeletedPoiLeavesTheMapAndItsFile()
         {
             string lpf = Path.Combine(App.Docs, "SettingsPoi-del.lpf");
             Directory.CreateDirectory(App.Docs);
